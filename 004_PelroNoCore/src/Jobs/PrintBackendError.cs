@@ -1,0 +1,18 @@
+namespace PelroNo.Core.Jobs;
+
+/// <summary>
+/// Why a spooling attempt failed.
+/// </summary>
+public enum PrintBackendError
+{
+    /// <summary>
+    /// Maps to PRN-001 in the event log.
+    /// </summary>
+    AccessDenied,
+    /// <summary>
+    /// Maps to PRN-005 in the event log.
+    /// </summary>
+    PrinterOffline,
+    PrinterNotFound,
+    Other
+}
