@@ -93,8 +93,3 @@ public sealed record PaperSpec(int WidthTenthsMm, int LengthTenthsMm, short DmPa
         return true;
     }
 }
-
-/// <summary>
-/// A page's size in points.
-/// </summary>
-public readonly record struct PageSize(double WidthPt, double HeightPt);

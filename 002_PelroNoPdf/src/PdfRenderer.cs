@@ -3,9 +3,6 @@ using PDFiumCore;
 
 namespace PelroNo.Pdf;
 
-/// <summary>What one page is drawn at, and how.</summary>
-public sealed record PageRender(int Width, int Height, int Rotation, bool Monochrome);
-
 /// <summary>A rendered page as BGRA, top-down, <see cref="Stride"/> bytes per row.</summary>
 public sealed record RenderedPage(int Width, int Height, int Stride, byte[] Bgra)
 {
@@ -106,7 +103,6 @@ public sealed class PdfiumRenderer : IPdfRenderer
     /// <inheritdoc />
     public RenderedPage Render(ReadOnlyMemory<byte> pdf, int pageIndex, PageRender render)
     {
-        ArgumentNullException.ThrowIfNull(render);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(render.Width);
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(render.Height);
 
