@@ -91,14 +91,11 @@ public static class PrintLayout
     /// suggested from its driver name, is a label language.
     /// </summary>
     public static bool IsLabelPrinter(PrinterLanguage language, string driverName) =>
-        (language is PrinterLanguage.Zpl or PrinterLanguage.EscPos)
+        (language is PrinterLanguage.Zpl or PrinterLanguage.Epl)
         || (LanguageSuggester.Suggest(new PrinterInfo(
             Name: string.Empty,
             PortName: string.Empty,
-            DriverName: driverName ?? string.Empty,
-            Status: 0,
-            Shared: false,
-            Default: false)) is PrinterLanguage.Zpl or PrinterLanguage.EscPos);
+            DriverName: driverName ?? string.Empty)) is PrinterLanguage.Zpl or PrinterLanguage.Epl);
 
     /// <summary>Places `page` once in `rotation`'s orientation; returns the chosen scale too.</summary>
     private static (PageLayout Layout, double Scale) Place(
