@@ -16,5 +16,9 @@ public enum ConnectionState
     /// <summary>
     /// Entered when the device's credentials are revoked.
     /// </summary>
-    Revoked
+    Revoked,
+    /// <summary>
+    /// Not paired yet: a pairing code is being shown.
+    /// </summary>
+    Pairing
 }

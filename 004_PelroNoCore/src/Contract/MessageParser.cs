@@ -1,18 +1,6 @@
 using System.Text.Json;
 namespace PelroNo.Core.Contract;
 /// <summary>
-/// Result of <see cref="MessageParser.Parse"/>.
-/// </summary>
-public enum ParseOutcome
-{
-    /// <summary>Frame decoded into a known message.</summary>
-    Ok,
-    /// <summary><c>type</c> not recognized — ignore the frame.</summary>
-    UnknownType,
-    /// <summary>Invalid JSON or invalid shape — reject the frame.</summary>
-    Invalid
-}
-/// <summary>
 /// Outcome of parsing a text frame received by the WebSocket client.
 /// </summary>
 /// <param name="Outcome">Classifies the result.</param>

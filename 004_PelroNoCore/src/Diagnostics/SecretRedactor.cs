@@ -36,6 +36,10 @@ public static partial class SecretRedactor
         return $"hashed_{Hash64Hex(value)[..DiagnosticTokenLength]}";
     }
 
+    /// <summary>The SHA-256 of the value's UTF-8 bytes, as 64 lowercase hex digits.</summary>
+    public static string Hash64Hex(string value) =>
+        Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value)));
+
     [GeneratedRegex(@"(?<key>(device_)?token|poll_secret|secret|sig|signature|password)(?<sep>[""']?\s*[=:]\s*[""']?)[^\s""'&,;]+", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
     private static partial Regex LabelledSecret { get; }
 

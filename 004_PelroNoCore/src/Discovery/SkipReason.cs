@@ -36,4 +36,11 @@ public enum SkipReason
 
     /// <summary>machine-local LPT/COM device or lpd:// attachment — never network printers.</summary>
     LocalPort = 6,
+
+    Fax = 7,
+
+    /// <summary>
+    /// The same printer was already listed, so it is registered only once.
+    /// </summary>
+    Duplicate = 8,
 }

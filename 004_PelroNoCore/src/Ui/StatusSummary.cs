@@ -62,7 +62,7 @@ public sealed record StatusSummary(
             status.LastContactAt is { } last ? RelativeTime.Format(last, now, culture) : UiText.Get("time.never", culture));
         // Any printer not green counts, so three printers with one offline gives the yellow
         // headline with count 1.
-        int badPrinters = status.Printers.Count(p => p.State != TrayColor.Green);
+        int badPrinters = status.Printers.Count(p => p.State != Discovery.PrinterState.Online);
         if (badPrinters > 0)
         {
             // English has only singular and plural, while Polish also needs the 2-4 form.

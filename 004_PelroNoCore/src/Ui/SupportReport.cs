@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text;
+using PelroNo.Core.Diagnostics;
 using PelroNo.Core.Logs;
 using PelroNo.Core.Status;
 

@@ -18,5 +18,8 @@ public enum UpdateCheckState
     FeedUnavailable,
 
     /// <summary>The feed or the installer's host is not trusted — nothing from it was used.</summary>
-    Untrusted
+    Untrusted,
+
+    /// <summary>The check itself failed.</summary>
+    Failed
 }
