@@ -3,7 +3,10 @@
 // /ws/devices/{id}, with all state in memory. The /_control/ calls below drive it for runs and tests
 // (approve a pairing code, queue a job, send a message, set config and the update feed, revoke,
 // turn the WebSocket or the jobs path off, make logs hit the quota) and read back what the agent sent.
-// Start: dotnet stubs/TorvedorServer/bin/Debug/net10.0/TorvedorServer.dll --urls http://127.0.0.1:5080
+// Start: dotnet run --project stubs/TorvedorServer -- --urls http://127.0.0.1:5080
+// (or, once built: dotnet stubs/TorvedorServer/bin/Debug/net10.0/TorvedorServer.dll --urls http://127.0.0.1:5080).
+// Revoking a device closes its socket with PolicyViolation "device_revoked"; the WebSocket turned off
+// answers the handshake 503; every device call with a bad, revoked or unpaired token answers 401.
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
