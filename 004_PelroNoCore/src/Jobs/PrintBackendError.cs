@@ -14,5 +14,9 @@ public enum PrintBackendError
     /// </summary>
     PrinterOffline,
     PrinterNotFound,
-    Other
+    Other,
+    /// <summary>
+    /// The document cannot be opened or drawn (a PDF the renderer rejects). Maps to PRN-004.
+    /// </summary>
+    InvalidDocument
 }
