@@ -179,10 +179,6 @@ public sealed class JobPipeline : IPrintActivity
             };
             return Result(target, JobOutcome.Failed, code, e.Message);
         }
-        catch (TorvedorApiException e)
-        {
-            return Result(target, JobOutcome.Failed, LogCodes.Prn008, e.Message) with { Unauthorized = e.IsUnauthorized };
-        }
         catch (Exception e) when (e is not OperationCanceledException)
         {
             return Result(target, JobOutcome.Failed, LogCodes.Prn008, e.Message);
