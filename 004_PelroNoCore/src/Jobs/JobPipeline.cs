@@ -142,8 +142,10 @@ public sealed class JobPipeline : IPrintActivity
         }
 
         // The time limit grows with the document: its announced size, the inline payload's, or,
-        // for a download of unknown size, the largest one allowed.
-        long budgetBytes = job.Size ?? (job.FileB64 is { } inline ? inline.Length / 4L * 3 : _options.MaxFileBytes);
+        // for a download of unknown size, the largest one allowed (never more than that).
+        long budgetBytes = Math.Clamp(
+            job.Size ?? (job.FileB64 is { } inline ? inline.Length / 4L * 3 : _options.MaxFileBytes),
+            0, _options.MaxFileBytes);
         var limit = _options.BaseTimeout + _options.TimeoutPerMegabyte * (budgetBytes / BytesPerMegabyte);
         using var timer = new CancellationTokenSource(limit, _time);
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, timer.Token);
