@@ -17,7 +17,11 @@ internal static class Spool
 {
     public static readonly string Root = Directory.CreateTempSubdirectory("pelrono-spool").FullName;
 
-    static Spool() => setenv("PELRONO_SPOOL_DIR", Root, 1);
+    static Spool()
+    {
+        setenv("PELRONO_SPOOL_DIR", Root, 1);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, recursive: true);
+    }
 
     /// <summary>A new printer folder, with a marker file ("offline", "access-denied") when given.</summary>
     public static string AddPrinter(string? marker = null)
