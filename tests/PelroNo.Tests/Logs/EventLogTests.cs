@@ -1,10 +1,12 @@
 using System.Globalization;
+using PelroNo.Core.Connection;
 using PelroNo.Core.Contract;
 using PelroNo.Core.Logs;
+using PelroNo.Tests.Support;
 
 namespace PelroNo.Tests.Logs;
 
-public sealed class EventLogTests
+public sealed class EventLogTests(StandInServer stand) : IClassFixture<StandInServer>
 {
     private static readonly Dictionary<string, string> Zebra = new() { [LogParameters.Printer] = "Zebra GK420" };
 
@@ -33,10 +35,12 @@ public sealed class EventLogTests
     [Theory]
     [InlineData("pl-PL", "Drukarka Zebra GK420 jest wyłączona lub niedostępna.")]
     [InlineData("en-US", "Printer Zebra GK420 is offline.")]
-    public async Task Event_reaches_recent_written_and_upload_with_catalogue_texts(string culture, string message)
+    public async Task Event_reaches_recent_written_and_the_server_with_catalogue_texts(string culture, string message)
     {
-        var sender = new ScriptedSender(() => LogPostResult.Accepted);
-        var shipper = new LogShipper(sender, TimeProvider.System);
+        var tokens = new InMemoryTokenStore();
+        var api = stand.NewClient(tokens);
+        var device = (await stand.PairAsync(api, tokens)).DeviceId;
+        var shipper = new LogShipper(api, TimeProvider.System);
         var log = new EventLog(TimeProvider.System, new CultureInfo(culture), shipper);
         AgentLogEvent? written = null;
         log.Written += (_, e) => written = e;
@@ -47,8 +51,9 @@ public sealed class EventLogTests
         var recent = Assert.Single(log.Recent);
         Assert.Same(recent, written);
         Assert.Equal((EventLevel.Error, message, "Zebra GK420"), (recent.Level, recent.Message, recent.Parameters![LogParameters.Printer]));
-        var sent = Assert.Single(Assert.Single(sender.Batches));
-        Assert.Equal((LogCodes.Prn005, message, "spooler says offline"), (sent.Code, sent.Message, sent.Details));
+        var stored = Assert.Single((await stand.GetAsync($"_control/reported/logs?device_id={device}"))!.AsArray())!["body"]!;
+        Assert.Equal((LogCodes.Prn005, message, "spooler says offline"),
+            ((string?)stored["code"], (string?)stored["message"], (string?)stored["details"]));
     }
 
     [Theory]
