@@ -51,6 +51,9 @@ public sealed class JobPipeline : IPrintActivity
         _options = options ?? new JobPipelineOptions();
     }
 
+    /// <summary>Raised with every job's result, when it is reached.</summary>
+    public event EventHandler<JobResult>? Finished;
+
     /// <inheritdoc />
     public int ActiveJobs => Volatile.Read(ref _activeJobs);
 
@@ -93,7 +96,9 @@ public sealed class JobPipeline : IPrintActivity
         Interlocked.Increment(ref _activeJobs);
         try
         {
-            return await RunCoreAsync(job, receivedAt, ct).ConfigureAwait(false);
+            var result = await RunCoreAsync(job, receivedAt, ct).ConfigureAwait(false);
+            Finished?.Invoke(this, result);
+            return result;
         }
         finally
         {
