@@ -2,13 +2,16 @@ using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text.Json;
+using PelroNo.Core.Connection;
 using PelroNo.Core.Contract;
 using PelroNo.Core.Logs;
 using PelroNo.Core.Updates;
+using PelroNo.Tests.Support;
 
 namespace PelroNo.Tests.Updates;
 
-public sealed class UpdateTests : IDisposable
+public sealed class UpdateTests(StandInServer stand) : IClassFixture<StandInServer>, IDisposable
 {
     private static readonly (string Private, string Public) Key = UpdateSignature.GenerateKeyPair();
     private static readonly byte[] Package = RandomNumberGenerator.GetBytes(50_000);
@@ -35,20 +38,36 @@ public sealed class UpdateTests : IDisposable
     [InlineData("failing", UpdateCheckState.Failed)]
     public async Task Checker_judges_the_feed_entry(string feed, UpdateCheckState expected)
     {
-        var entry = Entry(feed == "same" ? "1.2" : "1.3.0-rc1", Sha(Package), signed: feed != "unsigned");
-        if (feed is not ("none" or "failing")) _files.Json("/feed/pilot.json", entry);
-        if (feed == "failing") _files.Set("/feed/pilot.json", 500, []);
-        var checker = new UpdateChecker(new StaticUpdateFeed(_http, _files.Url + "feed/{channel}.json"), _signature, TimeProvider.System, "1.2.0");
-        int changed = 0;
-        checker.Changed += (_, _) => changed++;
+        // The stand-in server's feed (a paired client; unpaired it answers 401) and a static {channel} feed.
+        var tokens = new InMemoryTokenStore();
+        var api = stand.NewClient(tokens);
+        if (feed != "failing") await stand.PairAsync(api, tokens);
+        _files.Set("/feed/pilot.json", 500, []);
+        if (feed is not ("none" or "failing"))
+        {
+            var entry = Entry(feed == "same" ? "1.2" : "1.3.0-rc1", Sha(Package), signed: feed != "unsigned");
+            _files.Set("/feed/pilot.json", 200, JsonSerializer.SerializeToUtf8Bytes(entry, TorvedorJson.Options));
+            var body = JsonSerializer.SerializeToNode(entry, TorvedorJson.Options)!.AsObject();
+            body["channel"] = "pilot";
+            await stand.PostAsync("_control/updates", body);
+        }
 
-        var status = await checker.CheckNowAsync(UpdateChannel.Pilot, CancellationToken.None);
+        // Neither feed has a stable entry.
+        var channel = feed == "none" ? UpdateChannel.Stable : UpdateChannel.Pilot;
+        foreach (IUpdateFeed source in new IUpdateFeed[] { new StaticUpdateFeed(_http, _files.Url + "feed/{channel}.json"), api })
+        {
+            var checker = new UpdateChecker(source, _signature, TimeProvider.System, "1.2.0");
+            int changed = 0;
+            checker.Changed += (_, _) => changed++;
 
-        Assert.Equal(expected, status.State);
-        Assert.Equal(expected, checker.Status.State);
-        Assert.Equal(1, changed);
-        Assert.Equal(feed == "failing", status.LastCheckFailed);
-        Assert.Equal(expected == UpdateCheckState.UpdateAvailable, status.Signature is not null);
+            var status = await checker.CheckNowAsync(channel, CancellationToken.None);
+
+            Assert.Equal(expected, status.State);
+            Assert.Equal(expected, checker.Status.State);
+            Assert.Equal(1, changed);
+            Assert.Equal(feed == "failing", status.LastCheckFailed);
+            Assert.Equal(expected == UpdateCheckState.UpdateAvailable, status.Signature is not null);
+        }
     }
 
     [Fact]
@@ -169,9 +188,6 @@ public sealed class UpdateTests : IDisposable
         public string Url { get; }
 
         public void Set(string path, int status, byte[] body) => _answers[path] = (status, body);
-
-        public void Json(string path, UpdateFeedEntry entry) =>
-            Set(path, 200, System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(entry, TorvedorJson.Options));
 
         public void Dispose() => _listener.Close();
 
