@@ -27,6 +27,17 @@ public sealed record DeviceConnectionOptions
     public Func<double>? JitterRandom { get; init; }
 
     /// <summary>
+    /// The longest wait between two attempts at the WebSocket; the waits double from one second
+    /// up to this.
+    /// </summary>
+    public TimeSpan MaxReconnectDelay { get; init; } = TimeSpan.FromSeconds(60);
+
+    /// <summary>
+    /// How long the WebSocket may stay out before NET-001/NET-002 is logged.
+    /// </summary>
+    public TimeSpan RetryGracePeriod { get; init; } = TimeSpan.FromSeconds(60);
+
+    /// <summary>
     /// Number of recent job results kept.
     /// </summary>
     public int RecentResultCapacity { get; init; } = 200;
