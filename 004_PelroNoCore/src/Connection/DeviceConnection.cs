@@ -1,4 +1,3 @@
-using System.Net;
 using System.Net.WebSockets;
 using PelroNo.Core.Contract;
 using PelroNo.Core.Jobs;
@@ -167,11 +166,7 @@ public sealed class DeviceConnection
                 var received = await socket.ReceiveAsync(cancellationToken).ConfigureAwait(false);
                 if (received.Closed)
                 {
-                    if (IsRefusal(received))
-                    {
-                        throw new TorvedorApiException(HttpStatusCode.Unauthorized);
-                    }
-
+                    // A revoked device is told apart when the next handshake is refused.
                     return;
                 }
 
@@ -335,11 +330,6 @@ public sealed class DeviceConnection
     /// </summary>
     private JobResultMessage? Finish(JobResult result)
     {
-        if (result.Unauthorized)
-        {
-            throw new TorvedorApiException(HttpStatusCode.Unauthorized);
-        }
-
         var message = result.ToMessage();
         if (message is null)
         {
@@ -379,10 +369,6 @@ public sealed class DeviceConnection
             FirstRetryDelay.TotalMilliseconds * Math.Pow(2, Math.Min(attempt, 16)));
         return TimeSpan.FromMilliseconds(ceiling * (0.5 + (0.5 * _jitter())));
     }
-
-    /// <summary>A close that refuses the device's credentials.</summary>
-    private static bool IsRefusal(SocketReceiveResult received) =>
-        received.CloseStatus == WebSocketCloseStatus.PolicyViolation;
 
     /// <summary>The server or the network failed; not our own cancellation.</summary>
     private static bool IsNetworkFailure(Exception ex, CancellationToken cancellationToken) =>
