@@ -86,6 +86,8 @@ public sealed class DeviceConnection
     {
         ArgumentNullException.ThrowIfNull(handler);
         var attempt = 0;
+        _outageSince = null;
+        _reportedCode = null;
         try
         {
             while (_tokens.Load() is { } credentials)
@@ -255,7 +257,7 @@ public sealed class DeviceConnection
                 _nextPollAt = now + _options.FallbackPollInterval;
             }
 
-            if (now - _outageSince >= _options.RetryGracePeriod)
+            if (_outageSince is { } since && now - since >= _options.RetryGracePeriod)
             {
                 // The HTTP side answering while the socket does not points at a proxy or firewall.
                 var code = _serverReachable ? LogCodes.Net002 : LogCodes.Net001;

@@ -30,7 +30,7 @@ public sealed class DeviceConnectionTests(StandInServer stand) : IClassFixture<S
     };
 
     [Fact]
-    public async Task Online_hello_then_a_pushed_job_prints_and_its_result_reaches_the_server()
+    public async Task Online_hello_heartbeats_messages_to_the_handler_and_a_pushed_job_with_its_result()
     {
         await using var agent = await StartAsync();
         await Until(() => agent.Connection.State == ConnectionState.Online);
@@ -38,20 +38,11 @@ public sealed class DeviceConnectionTests(StandInServer stand) : IClassFixture<S
         Assert.Equal(("1.2.3", agent.Printers.PrintersHash, "[\"print.pdf\",\"print.zpl\",\"print.epl\"]"),
             (hello["agent_version"]!.ToString(), hello["printers_hash"]!.ToString(), hello["capabilities"]!.ToJsonString()));
 
+        await stand.PostAsync($"_control/devices/{agent.Id}/messages", """{"type":"test.print","printer_id":"p1"}""");
         var jobId = await QueueJobAsync(agent, inline: true);
 
-        var result = await ResultAsync(agent, jobId, "ws");
-        Assert.Equal("printed", result["status"]!.ToString());
+        Assert.Equal("printed", (await ResultAsync(agent, jobId, "ws"))["status"]!.ToString());
         Assert.Single(Spool.Files(agent.Queue, "*.raw"));
-    }
-
-    [Fact]
-    public async Task Online_heartbeats_carry_printer_states_and_other_messages_reach_the_handler()
-    {
-        await using var agent = await StartAsync();
-        await Until(() => agent.Connection.State == ConnectionState.Online);
-        await stand.PostAsync($"_control/devices/{agent.Id}/messages", """{"type":"test.print","printer_id":"p1"}""");
-
         // The stand-in answers hello with config.updated.
         await Until(() => agent.Messages.OfType<ConfigUpdatedMessage>().Any() && agent.Messages.Contains(new TestPrintMessage("p1")));
         await Until(async () => (await Reported(agent, "heartbeats")).Count > 0);
@@ -65,8 +56,7 @@ public sealed class DeviceConnectionTests(StandInServer stand) : IClassFixture<S
         await using var agent = await StartAsync(new { websocket = false });
         var jobId = await QueueJobAsync(agent, inline: false);
 
-        var result = await ResultAsync(agent, jobId, "http");
-        Assert.Equal("printed", result["status"]!.ToString());
+        Assert.Equal("printed", (await ResultAsync(agent, jobId, "http"))["status"]!.ToString());
         Assert.Single(Spool.Files(agent.Queue, "*.raw"));
         Assert.Equal(ConnectionState.Fallback, agent.Connection.State);
         Assert.True(agent.Connection.JobsAvailable);
@@ -93,6 +83,7 @@ public sealed class DeviceConnectionTests(StandInServer stand) : IClassFixture<S
     public async Task Server_gone_is_unreachable_with_NET_001_and_reachable_again_when_back()
     {
         using var relay = new Relay(stand.Port);
+        relay.Start();
         await using var agent = await StartAsync(via: TorvedorServer.Create($"http://127.0.0.1:{relay.Port}/"));
         await Until(() => agent.Connection.State == ConnectionState.Online);
 
@@ -164,7 +155,7 @@ public sealed class DeviceConnectionTests(StandInServer stand) : IClassFixture<S
         }
     }
 
-    /// <summary>A paired agent's side: credentials, the event log and handler it was given, one stand-in printer.</summary>
+    /// <summary>A paired agent's side: credentials, event log, handler, one spooler stand-in printer.</summary>
     private sealed class Agent : IEventLog, IDeviceCommandHandler, IPrinterSource, IAsyncDisposable
     {
         public readonly CancellationTokenSource Stop = new();
@@ -229,62 +220,51 @@ public sealed class DeviceConnectionTests(StandInServer stand) : IClassFixture<S
     }
 
     /// <summary>A loopback TCP relay to the stand-in: stopped, the server is gone without losing its state.</summary>
-    private sealed class Relay : IDisposable
+    private sealed class Relay(int target) : IDisposable
     {
-        private readonly int _target;
-        private readonly List<TcpClient> _open = [];
-        private TcpListener? _listener;
-
-        public Relay(int target)
-        {
-            _target = target;
-            Start();
-        }
+        private readonly List<IDisposable> _open = [];
 
         public int Port { get; private set; }
 
         public void Start()
         {
-            _listener = new TcpListener(IPAddress.Loopback, Port);
-            _listener.Start();
-            Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
-            _ = AcceptAsync(_listener);
+            var listener = new TcpListener(IPAddress.Loopback, Port);
+            listener.Start();
+            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Track(listener);
+            // Ends with an exception once stopped.
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = Track(await listener.AcceptTcpClientAsync());
+                    var upstream = Track(new TcpClient());
+                    await upstream.ConnectAsync(IPAddress.Loopback, target);
+                    _ = client.GetStream().CopyToAsync(upstream.GetStream()).ContinueWith(_ => upstream.Dispose());
+                    _ = upstream.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Dispose());
+                }
+            });
         }
 
         public void Stop()
         {
-            _listener?.Stop();
             lock (_open)
             {
-                _open.ForEach(c => c.Dispose());
+                _open.ForEach(d => d.Dispose());
                 _open.Clear();
             }
         }
 
         public void Dispose() => Stop();
 
-        private async Task AcceptAsync(TcpListener listener)
+        private T Track<T>(T item) where T : IDisposable
         {
-            try
+            lock (_open)
             {
-                while (true)
-                {
-                    var client = await listener.AcceptTcpClientAsync();
-                    var upstream = new TcpClient();
-                    await upstream.ConnectAsync(IPAddress.Loopback, _target);
-                    lock (_open)
-                    {
-                        _open.AddRange([client, upstream]);
-                    }
+                _open.Add(item);
+            }
 
-                    _ = client.GetStream().CopyToAsync(upstream.GetStream()).ContinueWith(_ => upstream.Dispose());
-                    _ = upstream.GetStream().CopyToAsync(client.GetStream()).ContinueWith(_ => client.Dispose());
-                }
-            }
-            catch (Exception ex) when (ex is SocketException or ObjectDisposedException)
-            {
-                // Stopped.
-            }
+            return item;
         }
     }
 }
