@@ -220,8 +220,8 @@ public sealed class AgentController : IAgentControl
                 var job = await _agent
                     .TestPrintAsync(command.PrinterId, cancellationToken)
                     .ConfigureAwait(false);
-                // A null job counts as failure, the same as any outcome other than Completed.
-                return job is not null && job.Outcome == JobOutcome.Completed
+                // A null job counts as failure, the same as any outcome other than Printed.
+                return job is not null && job.Outcome == JobOutcome.Printed
                     ? IpcCommandResult.Success
                     : IpcCommandResult.Fail("failed");
 
