@@ -1,4 +1,5 @@
 using System.Net.WebSockets;
+using System.Text.Json;
 using PelroNo.Core.Contract;
 using PelroNo.Core.Jobs;
 using PelroNo.Core.Logs;
@@ -90,22 +91,17 @@ public sealed class DeviceConnection
         _reportedCode = null;
         try
         {
+            SetState(ConnectionState.Connecting);
             while (_tokens.Load() is { } credentials)
             {
-                // Retries from Fallback stay in Fallback, so the state does not flicker.
-                if (_state != ConnectionState.Fallback)
-                {
-                    SetState(ConnectionState.Connecting);
-                }
-
                 var socket = await TryConnectAsync(credentials, cancellationToken).ConfigureAwait(false);
                 if (socket is not null)
                 {
                     attempt = 0;
                     await RunOnlineAsync(socket, handler, cancellationToken).ConfigureAwait(false);
-                    continue;
                 }
 
+                // No socket, or it ended: poll over HTTP until the next attempt.
                 _outageSince ??= _time.GetUtcNow();
                 SetState(ConnectionState.Fallback);
                 await FallbackAsync(_time.GetUtcNow() + RetryDelay(attempt++), cancellationToken).ConfigureAwait(false);
@@ -315,7 +311,7 @@ public sealed class DeviceConnection
                 }
             }
         }
-        catch (TorvedorApiException ex) when (!ex.IsUnauthorized)
+        catch (Exception ex) when (ex is JsonException or TorvedorApiException { IsUnauthorized: false })
         {
             // The server answered, if not as hoped; the next poll tries again.
             SetReachable(true);
