@@ -187,7 +187,7 @@ public sealed class DeviceConnection
         }
         catch (Exception ex) when (IsNetworkFailure(ex, cancellationToken))
         {
-            // The socket broke; the caller connects again.
+            // The socket broke; the caller falls back and connects again.
         }
         finally
         {
