@@ -105,10 +105,14 @@ public class ManagementEventWatcher : IDisposable
 
     public WqlEventQuery Query { get; }
 
-    public event EventArrivedEventHandler? EventArrived;
+    /// <summary>Never raised: the watcher cannot start.</summary>
+    public event EventArrivedEventHandler? EventArrived
+    {
+        add { }
+        remove { }
+    }
 
-    public void Start() =>
-        throw new ManagementException($"WMI events are not available on this machine ({Query.QueryString}; {EventArrived?.GetInvocationList().Length ?? 0} handlers).");
+    public void Start() => throw new ManagementException("WMI events are not available on this machine");
 
     public void Stop()
     { }
