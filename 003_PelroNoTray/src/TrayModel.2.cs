@@ -93,8 +93,8 @@ public sealed class TrayModel : Bindable
     /// </summary>
     public Wpf.Ui.Controls.InfoBarSeverity Severity => _summary.Color switch
     {
-        TrayColor.Ready => Wpf.Ui.Controls.InfoBarSeverity.Success,
-        TrayColor.Warning => Wpf.Ui.Controls.InfoBarSeverity.Warning,
+        TrayColor.Green => Wpf.Ui.Controls.InfoBarSeverity.Success,
+        TrayColor.Yellow => Wpf.Ui.Controls.InfoBarSeverity.Warning,
         _ => ShowCode ? Wpf.Ui.Controls.InfoBarSeverity.Warning : Wpf.Ui.Controls.InfoBarSeverity.Error,
     };
 
@@ -233,17 +233,17 @@ public sealed class TrayModel : Bindable
     public string UpdateText => _status?.Update is not { } update ? T.Get("about.not_checked")
         : update.State switch
         {
-            UpdateCheckState.Available when update.LatestVersion is { } latest => T.Format("about.available", latest),
+            UpdateCheckState.UpdateAvailable when update.LatestVersion is { } latest => T.Format("about.available", latest),
             UpdateCheckState.Failed when update.LastCheckFailed => T.Get("about.check_failed"),
-            UpdateCheckState.NotAvailable => T.Get("about.up_to_date"),
+            UpdateCheckState.UpToDate => T.Get("about.up_to_date"),
             UpdateCheckState.FeedUnavailable => T.Get("about.feed_unavailable"),
             UpdateCheckState.Untrusted when update.LatestVersion is { } latest => T.Format("about.untrusted", latest),
             _ => T.Get("about.not_checked"),
         };
 
     /// <summary>Csak elérhető frissítésnél, letöltési linkkel vagy aláírással.</summary>
-    public bool CanDownloadUpdate => _status?.Update is { State: UpdateCheckState.Available, DownloadUrl: not null };
-    public bool CanInstallUpdate => _status?.Update is { State: UpdateCheckState.Available, Signature: not null };
+    public bool CanDownloadUpdate => _status?.Update is { State: UpdateCheckState.UpdateAvailable, DownloadUrl: not null };
+    public bool CanInstallUpdate => _status?.Update is { State: UpdateCheckState.UpdateAvailable, Signature: not null };
     public string? UpdateUrl => _status?.Update?.DownloadUrl;
 
     /// <summary>A már beállított felület nyelvét mutatja, nem új beállítás.</summary>
@@ -329,7 +329,7 @@ public sealed class TrayModel : Bindable
                 StateText = UiText.PrinterState(p.State, Culture),
                 Severity = p.State switch
                 {
-                    PrinterState.Ready => Wpf.Ui.Controls.InfoBadgeSeverity.Success,
+                    PrinterState.Online => Wpf.Ui.Controls.InfoBadgeSeverity.Success,
                     PrinterState.Error => Wpf.Ui.Controls.InfoBadgeSeverity.Critical,
                     _ => Wpf.Ui.Controls.InfoBadgeSeverity.Caution,
                 },
@@ -438,7 +438,7 @@ public sealed class TrayModel : Bindable
         JobText.Error(job, Culture) ?? string.Empty,
         job.Outcome switch
         {
-            JobOutcome.Succeeded => Wpf.Ui.Controls.InfoBadgeSeverity.Success,
+            JobOutcome.Printed => Wpf.Ui.Controls.InfoBadgeSeverity.Success,
             JobOutcome.Failed => Wpf.Ui.Controls.InfoBadgeSeverity.Critical,
             _ => Wpf.Ui.Controls.InfoBadgeSeverity.Caution,
         });

@@ -4,7 +4,6 @@ using System.Windows;
 using PelroNo.Core.Agent;
 using PelroNo.Core.Ipc;
 using PelroNo.Core.Logs;
-using PelroNo.Core.Services;
 using PelroNo.Core.Ui;
 using Wpf.Ui.Controls;
 

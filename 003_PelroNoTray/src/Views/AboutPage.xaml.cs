@@ -29,7 +29,7 @@ public partial class AboutPage : Page
         // Az eredménye az UpdateText/UpdateUrl propertykon, soha nem a snackbarban.
         if (error is not null)
         {
-            MainWindow.Notify(error, isError: true);
+            MainWindow.Notify(error, error: true);
         }
     }
 
