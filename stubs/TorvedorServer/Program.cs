@@ -216,6 +216,9 @@ app.MapPost("/api/devices/jobs/{id}/claim/", (long id, HttpContext context) =>
         var claim = JobMessage(job);
         claim.Remove("type");
         claim.Remove("job_id");
+        // A claimed document is always downloaded, inline job or not.
+        claim.Remove("file_b64");
+        claim["download_url"] = job.DownloadUrl;
         return Results.Json(claim);
     }
 });

@@ -70,6 +70,7 @@ public sealed class ServiceTests
 
         Assert.True((await run.Client.SendAsync(IpcCommands.Unpair)).Ok);
         await run.StatusAsync(s => !s.Paired && s.PairingCode is not null);
+        Assert.True((bool?)(await Until(() => server.GetAsync("_control/devices"), d => (bool?)d![0]!["unpaired"] == true))![0]!["unpaired"]);
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Root, "logs"), "*.log"));
     }
 
