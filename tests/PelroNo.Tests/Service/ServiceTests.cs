@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using PelroNo.Core.Connection;
 using PelroNo.Core.Ipc;
 using PelroNo.Core.Status;
+using PelroNo.Core.Updates;
 using PelroNo.Tests.Support;
 
 namespace PelroNo.Tests.Service;
@@ -61,6 +62,19 @@ public sealed class ServiceTests
         var results = await Until(() => server.GetAsync("_control/reported/results"), r => r!.AsArray().Count > 0);
         Assert.Equal("printed", (string?)results![0]!["body"]!["status"]);
         Assert.Equal("^XA^FDhi^XZ", File.ReadAllText(Directory.GetFiles(Path.Combine(run.Spool, "ZDesigner GK420d"), "*.raw").Single()));
+
+        // The server's messages: config.updated, printers.refresh, update.available (the pinned key
+        // trusts no build of this stand-in's feed).
+        var device = $"_control/devices/{status.DeviceId}";
+        await server.PostAsync(device, new { config = new { name = "Front desk" } });
+        await server.PostAsync(device + "/messages", """{"type":"config.updated"}""");
+        await run.StatusAsync(s => s.DeviceName == "Front desk");
+        File.WriteAllText(Path.Combine(run.Root, "printers.json"), Printers.Replace("USB002", "USB003"));
+        await server.PostAsync(device + "/messages", """{"type":"printers.refresh"}""");
+        await run.StatusAsync(s => s.Printers.Any(p => p.Port == "USB003"));
+        await server.PostAsync("_control/updates", new { version = "9.9.9", download_url = "/files/x.msi", sha256 = new string('0', 64) });
+        await server.PostAsync(device + "/messages", """{"type":"update.available","version":"9.9.9","mandatory":false}""");
+        await run.StatusAsync(s => s.Update is { State: UpdateCheckState.Untrusted, LatestVersion: "9.9.9" });
 
         Assert.True((await run.Client.SendAsync(IpcCommands.TestPrint, laser)).Ok);
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Spool, "Office Laser"), "*.pgm"));
