@@ -4,19 +4,21 @@ namespace PelroNo.Core.Discovery;
 /// EPL, everything else is fed PDF.</summary>
 public static class LanguageSuggester
 {
-    private static readonly string[] ZplHints = ["ZPL", "ZDesigner", "Zebra"];
+    /// <summary>Label printer makers and drivers; an office laser such as Epson's "EPL-6200"
+    /// carries none of them.</summary>
+    private static readonly string[] LabelHints = ["ZDesigner", "Zebra", "Eltron", "ZPL"];
 
     public static PrinterLanguage Suggest(PrinterInfo printer)
     {
         ArgumentNullException.ThrowIfNull(printer);
         string text = printer.DriverName + " " + printer.Name;
-        if (text.Contains("EPL", StringComparison.OrdinalIgnoreCase))
+        if (!LabelHints.Any(h => text.Contains(h, StringComparison.OrdinalIgnoreCase)))
         {
-            return PrinterLanguage.Epl;
+            return PrinterLanguage.Pdf;
         }
 
-        return ZplHints.Any(h => text.Contains(h, StringComparison.OrdinalIgnoreCase))
-            ? PrinterLanguage.Zpl
-            : PrinterLanguage.Pdf;
+        return text.Contains("EPL", StringComparison.OrdinalIgnoreCase) || text.Contains("Eltron", StringComparison.OrdinalIgnoreCase)
+            ? PrinterLanguage.Epl
+            : PrinterLanguage.Zpl;
     }
 }
