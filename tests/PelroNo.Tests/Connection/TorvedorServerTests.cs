@@ -16,7 +16,7 @@ public sealed class TorvedorServerTests
     [Theory]
     [InlineData("http://torvedor.example.com", typeof(InsecureConnectionException))]
     [InlineData("http://localhost.example.com", typeof(InsecureConnectionException))]
-    [InlineData("http://10.0.0.5:8080", typeof(InsecureConnectionException))]
+    [InlineData("http://printhub.lan:8080", typeof(InsecureConnectionException))]
     [InlineData(null, typeof(ArgumentException))]
     [InlineData("  ", typeof(ArgumentException))]
     [InlineData("torvedor.example.com", typeof(ArgumentException))]

@@ -48,4 +48,20 @@ public sealed class PrinterScannerTests
         Assert.Equal(hash, Scanner.Scan(Printers.Reverse()).ListHash);
         Assert.NotEqual(hash, Scanner.Scan(Printers[..^1]).ListHash);
     }
+
+    [Theory]
+    [InlineData("Zebra ZP 450", "ZDesigner ZP 450 EPL", PrinterLanguage.Epl)]
+    [InlineData("Etykiety", "ZDesigner GK420d", PrinterLanguage.Zpl)]
+    [InlineData("Epson EPL-6200", "EPSON EPL-6200 Advanced", PrinterLanguage.Pdf)]
+    public void Language_is_suggested_from_the_driver_and_name(string name, string driver, PrinterLanguage expected) =>
+        Assert.Equal(expected, LanguageSuggester.Suggest(new PrinterInfo(name, "USB001", driver)));
+
+    [Fact]
+    public void Printer_id_follows_the_queue_name_not_the_port()
+    {
+        var printer = new PrinterInfo("HP LaserJet", "USB001", "HP Universal Printing PCL 6");
+
+        Assert.Equal(PrinterIdentity.Compute(printer), PrinterIdentity.Compute(printer with { PortName = "WSD-7d2c", Name = "hp laserjet" }));
+        Assert.NotEqual(PrinterIdentity.Compute(printer), PrinterIdentity.Compute(printer with { Name = "HP LaserJet (Copy 1)" }));
+    }
 }
