@@ -64,4 +64,23 @@ public sealed class PrinterScannerTests
         Assert.Equal(PrinterIdentity.Compute(printer), PrinterIdentity.Compute(printer with { PortName = "WSD-7d2c", Name = "hp laserjet" }));
         Assert.NotEqual(PrinterIdentity.Compute(printer), PrinterIdentity.Compute(printer with { Name = "HP LaserJet (Copy 1)" }));
     }
+
+    [Fact]
+    public void Filter_rules_come_from_the_file_when_it_reads()
+    {
+        var path = Path.GetTempFileName();
+        var kiosk = new PrinterInfo("Kiosk", "USB009", "Custom Kiosk Driver");
+        try
+        {
+            File.WriteAllText(path, """{"rules":[{"field":"name_or_driver","match":"contains","pattern":"kiosk","reason":"virtual"}]}""");
+            Assert.Equal(SkipReason.Virtual, new PrinterFilter(PrinterFilterRules.LoadOrDefault(path)).Evaluate(kiosk));
+
+            File.WriteAllText(path, "{ not json");
+            Assert.Same(PrinterFilterRules.Default, PrinterFilterRules.LoadOrDefault(path));
+        }
+        finally
+        {
+            File.Delete(path);
+        }
+    }
 }
