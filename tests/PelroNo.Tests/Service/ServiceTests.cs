@@ -76,7 +76,13 @@ public sealed class ServiceTests
         await server.PostAsync(device + "/messages", """{"type":"update.available","version":"9.9.9","mandatory":false}""");
         await run.StatusAsync(s => s.Update is { State: UpdateCheckState.Untrusted, LatestVersion: "9.9.9" });
 
+        // The tray writes the test's result on the printer row: no status (which rebuilds the rows)
+        // comes between the test job's frame and the reply.
+        var frames = new List<string>();
+        run.Client.StatusReceived += (_, _) => { lock (frames) frames.Add("status"); };
+        run.Client.JobReceived += (_, j) => { lock (frames) frames.Add(j.JobId); };
         Assert.True((await run.Client.SendAsync(IpcCommands.TestPrint, laser)).Ok);
+        lock (frames) Assert.StartsWith("test-", frames.LastOrDefault());
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Spool, "Office Laser"), "*.pgm"));
         Assert.True((await run.Client.SendAsync(IpcCommands.RefreshPrinters)).Ok);
         Assert.Equal(2, (await run.Client.SendAsync(IpcCommands.GetJobs)).Jobs!.Count);
