@@ -69,6 +69,17 @@ public sealed class ServiceTests
         await server.PostAsync(device, new { config = new { name = "Front desk" } });
         await server.PostAsync(device + "/messages", """{"type":"config.updated"}""");
         await run.StatusAsync(s => s.DeviceName == "Front desk");
+        // A config this agent cannot read (a channel it does not know) keeps the one held and the
+        // socket: a job sent afterwards prints, with no new hello.
+        var hellos = (await server.GetAsync("_control/reported/hellos"))!.AsArray().Count;
+        await server.PostAsync(device, new { config = new { name = "Back office", update_channel = "beta" } });
+        await server.PostAsync(device + "/messages", """{"type":"config.updated"}""");
+        await Task.Delay(1000);
+        await server.PostAsync(device + "/jobs", new { printer = "ZDesigner GK420d", format = "zpl", document_b64 = Convert.ToBase64String("^XA^XZ"u8.ToArray()) });
+        results = await Until(() => server.GetAsync("_control/reported/results"), r => r!.AsArray().Count > 1);
+        Assert.Equal("printed", (string?)results![1]!["body"]!["status"]);
+        Assert.Equal(hellos, (await server.GetAsync("_control/reported/hellos"))!.AsArray().Count);
+        Assert.Equal("Front desk", (await run.StatusAsync(s => s.Connection == ConnectionState.Online)).DeviceName);
         File.WriteAllText(Path.Combine(run.Root, "printers.json"), Printers.Replace("USB002", "USB003"));
         await server.PostAsync(device + "/messages", """{"type":"printers.refresh"}""");
         await run.StatusAsync(s => s.Printers.Any(p => p.Port == "USB003"));
@@ -85,7 +96,7 @@ public sealed class ServiceTests
         lock (frames) Assert.StartsWith("test-", frames.LastOrDefault());
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(run.Spool, "Office Laser"), "*.pgm"));
         Assert.True((await run.Client.SendAsync(IpcCommands.RefreshPrinters)).Ok);
-        Assert.Equal(2, (await run.Client.SendAsync(IpcCommands.GetJobs)).Jobs!.Count);
+        Assert.Equal(3, (await run.Client.SendAsync(IpcCommands.GetJobs)).Jobs!.Count);
         Assert.Contains((await run.Client.SendAsync(IpcCommands.GetLogs)).Logs!, e => e.Code == "PAIR-001");
 
         Assert.True((await run.Client.SendAsync(IpcCommands.Unpair)).Ok);
