@@ -10,18 +10,12 @@ namespace System.Management;
 /// <summary>A WMI error.</summary>
 public class ManagementException : SystemException
 {
-    public ManagementException()
-    { }
-
     public ManagementException(string message) : base(message)
-    { }
-
-    public ManagementException(string message, Exception innerException) : base(message, innerException)
     { }
 }
 
 /// <summary>One WMI object: its properties by name.</summary>
-public class ManagementBaseObject : IDisposable
+public class ManagementBaseObject
 {
     private readonly Dictionary<string, object?> _properties;
 
@@ -29,8 +23,6 @@ public class ManagementBaseObject : IDisposable
 
     /// <summary>The property's value; a property the row lacks is null.</summary>
     public object? this[string propertyName] => _properties.GetValueOrDefault(propertyName);
-
-    public void Dispose() => GC.SuppressFinalize(this);
 }
 
 /// <summary>The rows a query returned.</summary>
@@ -39,8 +31,6 @@ public class ManagementObjectCollection : IEnumerable<ManagementBaseObject>, IDi
     private readonly IReadOnlyList<ManagementBaseObject> _rows;
 
     internal ManagementObjectCollection(IReadOnlyList<ManagementBaseObject> rows) => _rows = rows;
-
-    public int Count => _rows.Count;
 
     public IEnumerator<ManagementBaseObject> GetEnumerator() => _rows.GetEnumerator();
 
@@ -88,9 +78,8 @@ public class ManagementObjectSearcher : IDisposable
 /// <summary>A WQL event query.</summary>
 public class WqlEventQuery
 {
-    public WqlEventQuery(string queryOrEventClassName) => QueryString = queryOrEventClassName;
-
-    public string QueryString { get; }
+    public WqlEventQuery(string queryOrEventClassName)
+    { }
 }
 
 public class EventArrivedEventArgs : EventArgs
@@ -101,9 +90,8 @@ public delegate void EventArrivedEventHandler(object sender, EventArrivedEventAr
 /// <summary>Watches WMI events; here there are none to watch, so it cannot start.</summary>
 public class ManagementEventWatcher : IDisposable
 {
-    public ManagementEventWatcher(WqlEventQuery query) => Query = query;
-
-    public WqlEventQuery Query { get; }
+    public ManagementEventWatcher(WqlEventQuery query)
+    { }
 
     /// <summary>Never raised: the watcher cannot start.</summary>
     public event EventArrivedEventHandler? EventArrived

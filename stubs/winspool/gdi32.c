@@ -36,14 +36,10 @@ typedef struct {
     DWORD biClrUsed, biClrImportant;
 } BITMAPINFOHEADER;
 
-#define HORZSIZE 4
-#define VERTSIZE 6
 #define HORZRES 8
 #define VERTRES 10
 #define LOGPIXELSX 88
 #define LOGPIXELSY 90
-#define PHYSICALWIDTH 110
-#define PHYSICALHEIGHT 111
 #define BI_RGB 0
 #define DIB_RGB_COLORS 0
 #define SRCCOPY 0x00CC0020u
@@ -82,12 +78,10 @@ EXPORT int GetDeviceCaps(void *hdc, int index)
     Device *device = device_of(hdc);
     if (!device) return 0;
     switch (index) {
-    case HORZSIZE: return (int)(device->width * 25.4 / STAND_IN_DPI + 0.5);
-    case VERTSIZE: return (int)(device->height * 25.4 / STAND_IN_DPI + 0.5);
-    case HORZRES: case PHYSICALWIDTH: return device->width;
-    case VERTRES: case PHYSICALHEIGHT: return device->height;
+    case HORZRES: return device->width;
+    case VERTRES: return device->height;
     case LOGPIXELSX: case LOGPIXELSY: return STAND_IN_DPI;
-    default: return 0; /* PHYSICALOFFSETX/Y among them: no margins */
+    default: return 0;
     }
 }
 

@@ -58,7 +58,6 @@
 #define DM_PAPERLENGTH 0x4u
 #define DM_PAPERWIDTH 0x8u
 #define DMORIENT_LANDSCAPE 2
-#define DMPAPER_LETTER 1
 #define DMPAPER_A4 9
 #define DMPAPER_A6 70
 
@@ -167,7 +166,6 @@ static inline void devmode_paper(const uint8_t *dm, int *width, int *length)
     *length = 2970;
     if (fields & DM_PAPERSIZE) {
         switch (read_i16(dm + DM_OFF_PAPERSIZE)) {
-        case DMPAPER_LETTER: *width = 2159; *length = 2794; break;
         case DMPAPER_A6: *width = 1050; *length = 1480; break;
         default: break;
         }
