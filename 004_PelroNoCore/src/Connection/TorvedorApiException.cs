@@ -11,14 +11,10 @@ public sealed class TorvedorApiException : Exception
         : base($"The server answered {(int)statusCode} {statusCode}{(errorCode is null ? string.Empty : " (" + errorCode + ")")}.", innerException)
     {
         StatusCode = statusCode;
-        ErrorCode = errorCode;
     }
 
     /// <summary>The HTTP status of the answer.</summary>
     public HttpStatusCode StatusCode { get; }
-
-    /// <summary>The <c>error</c> field of the server's JSON body, if it had one.</summary>
-    public string? ErrorCode { get; }
 
     /// <summary>401 or 403: the device's credentials were refused, so the device was revoked.</summary>
     public bool IsUnauthorized => StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden;

@@ -37,7 +37,7 @@ public static partial class SecretRedactor
     }
 
     /// <summary>The SHA-256 of the value's UTF-8 bytes, as 64 lowercase hex digits.</summary>
-    public static string Hash64Hex(string value) =>
+    private static string Hash64Hex(string value) =>
         Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(value)));
 
     [GeneratedRegex(@"(?<key>(device_)?token|poll_secret|secret|sig|signature|password)(?<sep>[""']?\s*[=:]\s*[""']?)[^\s""'&,;]+", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]

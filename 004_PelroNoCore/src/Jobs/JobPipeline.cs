@@ -68,7 +68,7 @@ public sealed class JobPipeline : IPrintActivity
     }
 
     /// <summary>Runs a job claimed from the pending list: the same path as a pushed one.</summary>
-    public Task<JobResult> RunClaimedAsync(string jobId, ClaimResponse claim, CancellationToken ct)
+    public Task<JobResult> RunClaimedAsync(string jobId, ClaimResponse claim, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(jobId);
         ArgumentNullException.ThrowIfNull(claim);
@@ -82,21 +82,21 @@ public sealed class JobPipeline : IPrintActivity
             DownloadUrl = claim.DownloadUrl,
             Size = claim.Size,
             DocumentName = claim.DocumentName,
-        }, ct);
+        }, cancellationToken);
     }
 
     /// <summary>
-    /// Prints a job and says how it went. Only <paramref name="ct"/> (shutdown) ends it with an
+    /// Prints a job and says how it went. Only <paramref name="cancellationToken"/> (shutdown) ends it with an
     /// exception; every other failure is a <see cref="JobOutcome.Failed"/> result with its code.
     /// </summary>
-    public async Task<JobResult> RunAsync(JobMessage job, CancellationToken ct)
+    public async Task<JobResult> RunAsync(JobMessage job, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(job);
         var receivedAt = _time.GetUtcNow();
         Interlocked.Increment(ref _activeJobs);
         try
         {
-            var result = await RunCoreAsync(job, receivedAt, ct).ConfigureAwait(false);
+            var result = await RunCoreAsync(job, receivedAt, cancellationToken).ConfigureAwait(false);
             Finished?.Invoke(this, result);
             return result;
         }
@@ -107,7 +107,7 @@ public sealed class JobPipeline : IPrintActivity
         }
     }
 
-    private async Task<JobResult> RunCoreAsync(JobMessage job, DateTimeOffset receivedAt, CancellationToken ct)
+    private async Task<JobResult> RunCoreAsync(JobMessage job, DateTimeOffset receivedAt, CancellationToken cancellationToken)
     {
         string documentName = string.IsNullOrWhiteSpace(job.DocumentName) ? job.JobId : job.DocumentName;
         string format = job.Format.ToString().ToLowerInvariant();
@@ -153,7 +153,7 @@ public sealed class JobPipeline : IPrintActivity
             0, _options.MaxFileBytes);
         var limit = _options.BaseTimeout + _options.TimeoutPerMegabyte * (budgetBytes / BytesPerMegabyte);
         using var timer = new CancellationTokenSource(limit, _time);
-        using var linked = CancellationTokenSource.CreateLinkedTokenSource(ct, timer.Token);
+        using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timer.Token);
 
         try
         {
@@ -171,7 +171,7 @@ public sealed class JobPipeline : IPrintActivity
             await printing.WaitAsync(linked.Token).ConfigureAwait(false);
             return Result(target, JobOutcome.Printed, spooledAt: _time.GetUtcNow());
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
             return Result(target, JobOutcome.Failed, LogCodes.Prn008, $"Not done within {limit}.");
         }
@@ -240,7 +240,7 @@ public sealed class JobPipeline : IPrintActivity
     }
 
     /// <summary>The decoded or downloaded document, or why it cannot be printed.</summary>
-    private async Task<(byte[] Bytes, string? Error)> GetDocumentAsync(JobMessage job, CancellationToken ct)
+    private async Task<(byte[] Bytes, string? Error)> GetDocumentAsync(JobMessage job, CancellationToken cancellationToken)
     {
         long max = _options.MaxFileBytes;
         if (job.Size > max)
@@ -264,7 +264,7 @@ public sealed class JobPipeline : IPrintActivity
         {
             try
             {
-                bytes = await _api.DownloadAsync(job.DownloadUrl, max, ct).ConfigureAwait(false);
+                bytes = await _api.DownloadAsync(job.DownloadUrl, max, cancellationToken).ConfigureAwait(false);
             }
             catch (InvalidDataException)
             {

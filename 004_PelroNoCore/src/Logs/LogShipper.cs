@@ -57,13 +57,13 @@ public sealed class LogShipper
         }
     }
 
-    /// <summary>Uploads the queue every interval until <paramref name="ct"/> is cancelled.</summary>
-    public async Task RunAsync(CancellationToken ct)
+    /// <summary>Uploads the queue every interval until <paramref name="cancellationToken"/> is cancelled.</summary>
+    public async Task RunAsync(CancellationToken cancellationToken)
     {
         while (true)
         {
-            await FlushAsync(ct).ConfigureAwait(false);
-            await Task.Delay(_interval, _time, ct).ConfigureAwait(false);
+            await FlushAsync(cancellationToken).ConfigureAwait(false);
+            await Task.Delay(_interval, _time, cancellationToken).ConfigureAwait(false);
         }
     }
 
@@ -72,9 +72,9 @@ public sealed class LogShipper
     /// the quota error leaves the queue; on RetryLater, an API error (e.g. 401/403) or a network
     /// failure it stays queued for the next flush, and this flush stops.
     /// </summary>
-    public async Task FlushAsync(CancellationToken ct)
+    public async Task FlushAsync(CancellationToken cancellationToken)
     {
-        await _flushing.WaitAsync(ct).ConfigureAwait(false);
+        await _flushing.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             while (true)
@@ -88,9 +88,9 @@ public sealed class LogShipper
                 {
                     result = await _sender.PostLogsAsync(
                         [.. batch.Select(e => new LogEventDto(e.Timestamp, e.Level, e.Code, e.Message, e.Details))],
-                        ct).ConfigureAwait(false);
+                        cancellationToken).ConfigureAwait(false);
                 }
-                catch (Exception) when (!ct.IsCancellationRequested)
+                catch (Exception) when (!cancellationToken.IsCancellationRequested)
                 {
                     return;
                 }

@@ -17,7 +17,6 @@ public sealed class UpdateChecker
     private readonly UpdateSignature _signature;
     private readonly TimeProvider _time;
     private readonly Version _current;
-    private readonly TimeSpan _interval;
     /// <summary>Released by <see cref="RequestCheck"/>; holds at most one pending request.</summary>
     private readonly SemaphoreSlim _requested = new(0, 1);
     /// <summary>Guards _status.</summary>
@@ -29,8 +28,7 @@ public sealed class UpdateChecker
     /// <param name="time">Clock for the wait between checks.</param>
     /// <param name="currentVersion">The running build's version; a pre-release or build suffix
     /// (after <c>-</c> or <c>+</c>) is ignored.</param>
-    /// <param name="interval">Wait between checks in <see cref="RunAsync"/>; 6 hours when null.</param>
-    public UpdateChecker(IUpdateFeed feed, UpdateSignature signature, TimeProvider time, string currentVersion, TimeSpan? interval = null)
+    public UpdateChecker(IUpdateFeed feed, UpdateSignature signature, TimeProvider time, string currentVersion)
     {
         ArgumentNullException.ThrowIfNull(feed);
         ArgumentNullException.ThrowIfNull(signature);
@@ -39,7 +37,6 @@ public sealed class UpdateChecker
         _signature = signature;
         _time = time;
         _current = ParseVersion(currentVersion);
-        _interval = interval ?? TimeSpan.FromHours(6);
     }
 
     /// <summary>What the last check found.</summary>
@@ -62,18 +59,18 @@ public sealed class UpdateChecker
         catch (SemaphoreFullException) { }
     }
 
-    /// <summary>Checks at once and then every interval or on <see cref="RequestCheck"/>, until
-    /// <paramref name="ct"/> is cancelled. The channel is read before each check.</summary>
-    public async Task RunAsync(Func<UpdateChannel> channel, CancellationToken ct)
+    /// <summary>Checks at once and then every 6 hours or on <see cref="RequestCheck"/>, until
+    /// <paramref name="cancellationToken"/> is cancelled. The channel is read before each check.</summary>
+    public async Task RunAsync(Func<UpdateChannel> channel, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(channel);
-        while (!ct.IsCancellationRequested)
+        while (!cancellationToken.IsCancellationRequested)
         {
             try
             {
-                await CheckNowAsync(channel(), ct).ConfigureAwait(false);
-                using var timeout = new CancellationTokenSource(_interval, _time);
-                using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct, timeout.Token);
+                await CheckNowAsync(channel(), cancellationToken).ConfigureAwait(false);
+                using var timeout = new CancellationTokenSource(TimeSpan.FromHours(6), _time);
+                using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
                 await _requested.WaitAsync(wait.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
@@ -84,15 +81,15 @@ public sealed class UpdateChecker
     }
 
     /// <summary>Checks the feed for <paramref name="channel"/> now and returns the new status.</summary>
-    public async Task<UpdateStatus> CheckNowAsync(UpdateChannel channel, CancellationToken ct)
+    public async Task<UpdateStatus> CheckNowAsync(UpdateChannel channel, CancellationToken cancellationToken)
     {
         UpdateStatus next;
         try
         {
-            UpdateFeedEntry? entry = await _feed.GetLatestAsync(channel, ct).ConfigureAwait(false);
+            UpdateFeedEntry? entry = await _feed.GetLatestAsync(channel, cancellationToken).ConfigureAwait(false);
             next = Evaluate(entry);
         }
-        catch (Exception) when (!ct.IsCancellationRequested)
+        catch (Exception) when (!cancellationToken.IsCancellationRequested)
         {
             // Network, HTTP, JSON or version-format failures alike: the check established nothing.
             next = new UpdateStatus { State = UpdateCheckState.Failed, LastCheckFailed = true };

@@ -18,9 +18,6 @@ public sealed class UpdateInstaller
     /// <summary>The package's file name in the directory; each download replaces the last.</summary>
     private const string PackageFileName = "PelroNo-update.msi";
 
-    /// <summary>Largest package downloaded.</summary>
-    private const long MaxPackageBytes = 512L * 1024 * 1024;
-
     /// <summary>How long after the last printed job the device counts as idle.</summary>
     private static readonly TimeSpan QuietPeriod = TimeSpan.FromMinutes(2);
 
@@ -38,7 +35,6 @@ public sealed class UpdateInstaller
     private readonly UpdateSignature _signature;
     private readonly IPrintActivity _activity;
     private readonly TimeProvider _time;
-    private readonly TimeSpan _interval;
     /// <summary>Released by <see cref="Wake"/>; holds at most one pending wake-up.</summary>
     private readonly SemaphoreSlim _wake = new(0, 1);
     /// <summary>Guards _requestedVersion and _failedAt.</summary>
@@ -56,7 +52,6 @@ public sealed class UpdateInstaller
     /// <param name="signature">The publisher keys the entry must be signed with.</param>
     /// <param name="activity">Whether anything is printing.</param>
     /// <param name="time">Clock for the quiet period, the backoff and the wait between passes.</param>
-    /// <param name="interval">Wait between passes in <see cref="RunAsync"/>; 5 minutes when null.</param>
     public UpdateInstaller(
         HttpClient http,
         string directory,
@@ -65,8 +60,7 @@ public sealed class UpdateInstaller
         IEventLog eventLog,
         UpdateSignature signature,
         IPrintActivity activity,
-        TimeProvider time,
-        TimeSpan? interval = null)
+        TimeProvider time)
     {
         ArgumentNullException.ThrowIfNull(http);
         ArgumentException.ThrowIfNullOrWhiteSpace(directory);
@@ -84,7 +78,6 @@ public sealed class UpdateInstaller
         _signature = signature;
         _activity = activity;
         _time = time;
-        _interval = interval ?? TimeSpan.FromMinutes(5);
     }
 
     /// <summary>
@@ -128,19 +121,19 @@ public sealed class UpdateInstaller
     }
 
     /// <summary>
-    /// Runs a pass now and then every interval or on <see cref="Wake"/>, until a pass has started
-    /// the installer or <paramref name="ct"/> is cancelled. The status is read before each pass.
+    /// Runs a pass now and then every 5 minutes or on <see cref="Wake"/>, until a pass has started
+    /// the installer or <paramref name="cancellationToken"/> is cancelled. The status is read before each pass.
     /// </summary>
-    public async Task RunAsync(Func<UpdateStatus> status, CancellationToken ct)
+    public async Task RunAsync(Func<UpdateStatus> status, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(status);
-        while (!ct.IsCancellationRequested)
+        while (!cancellationToken.IsCancellationRequested)
         {
             try
             {
-                if (await RunOnceAsync(status(), ct).ConfigureAwait(false) == UpdateAttempt.Started) return;
-                using var timeout = new CancellationTokenSource(_interval, _time);
-                using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct, timeout.Token);
+                if (await RunOnceAsync(status(), cancellationToken).ConfigureAwait(false) == UpdateAttempt.Started) return;
+                using var timeout = new CancellationTokenSource(TimeSpan.FromMinutes(5), _time);
+                using var wait = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeout.Token);
                 await _wake.WaitAsync(wait.Token).ConfigureAwait(false);
             }
             catch (OperationCanceledException)
@@ -158,7 +151,7 @@ public sealed class UpdateInstaller
     /// <see cref="UpdateAttempt.WaitingForIdle"/> within the quiet period after one;
     /// otherwise the install: <see cref="UpdateAttempt.Started"/> or <see cref="UpdateAttempt.Failed"/>.
     /// </summary>
-    public async Task<UpdateAttempt> RunOnceAsync(UpdateStatus status, CancellationToken ct)
+    public async Task<UpdateAttempt> RunOnceAsync(UpdateStatus status, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(status);
         if (status.State != UpdateCheckState.UpdateAvailable) return UpdateAttempt.NotNeeded;
@@ -183,7 +176,7 @@ public sealed class UpdateInstaller
         string path = Path.Combine(_directory, PackageFileName);
         try
         {
-            string hash = await DownloadAsync(new Uri(status.DownloadUrl!, UriKind.RelativeOrAbsolute), path, ct).ConfigureAwait(false);
+            string hash = await DownloadAsync(new Uri(status.DownloadUrl!, UriKind.RelativeOrAbsolute), path, cancellationToken).ConfigureAwait(false);
             if (!string.Equals(hash, status.Sha256!.Trim(), StringComparison.OrdinalIgnoreCase))
             {
                 File.Delete(path);
@@ -193,7 +186,7 @@ public sealed class UpdateInstaller
 
             _launchInstall(path);
         }
-        catch (Exception ex) when (!ct.IsCancellationRequested)
+        catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
         {
             Fail(LogCodes.Upd001, ex.Message);
             return UpdateAttempt.Failed;
@@ -207,31 +200,24 @@ public sealed class UpdateInstaller
         _signature.Verify(status.LatestVersion, status.DownloadUrl, status.Sha256, status.Mandatory, status.Signature);
 
     /// <summary>Saves the package at <paramref name="url"/> to <paramref name="path"/>; returns its SHA-256 in hex.</summary>
-    private async Task<string> DownloadAsync(Uri url, string path, CancellationToken ct)
+    private async Task<string> DownloadAsync(Uri url, string path, CancellationToken cancellationToken)
     {
-        using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+        using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, cancellationToken).ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
-        if (response.Content.Headers.ContentLength > MaxPackageBytes)
-        {
-            throw new InvalidDataException("The update package is too large.");
-        }
 
         using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-        var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false);
+        var source = await response.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false);
         await using (source.ConfigureAwait(false))
         {
             var file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None);
             await using (file.ConfigureAwait(false))
             {
                 byte[] buffer = new byte[81920];
-                long total = 0;
                 int read;
-                while ((read = await source.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
+                while ((read = await source.ReadAsync(buffer, cancellationToken).ConfigureAwait(false)) > 0)
                 {
-                    total += read;
-                    if (total > MaxPackageBytes) throw new InvalidDataException("The update package is too large.");
                     sha.AppendData(buffer, 0, read);
-                    await file.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
+                    await file.WriteAsync(buffer.AsMemory(0, read), cancellationToken).ConfigureAwait(false);
                 }
             }
         }

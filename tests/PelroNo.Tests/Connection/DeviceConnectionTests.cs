@@ -127,11 +127,12 @@ public sealed class DeviceConnectionTests(StandInServer stand) : IClassFixture<S
         return agent;
     }
 
+    // Inline, the job message is longer than one socket read.
     private async Task<string> QueueJobAsync(Agent agent, bool inline) =>
         (await stand.PostAsync($"_control/devices/{agent.Id}/jobs", new
         {
             printer = agent.Queue, format = "zpl", inline,
-            document_b64 = Convert.ToBase64String(Encoding.ASCII.GetBytes("^XA^FDtest^FS^XZ")),
+            document_b64 = Convert.ToBase64String(Encoding.ASCII.GetBytes("^XA^FD" + new string('x', 40_000) + "^FS^XZ")),
         }))!["job_id"]!.ToString();
 
     private async Task<JsonArray> Reported(Agent agent, string kind) =>

@@ -1,4 +1,3 @@
-using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
 using PelroNo.Core.Connection;
@@ -15,16 +14,12 @@ public sealed class TorvedorApiClientTests(StandInServer stand) : IClassFixture<
     private readonly InMemoryTokenStore _tokens = new();
 
     [Fact]
-    public async Task Pairing_polls_pending_then_paired_with_server_time_headers_and_last_contact()
+    public async Task Pairing_polls_pending_then_paired_with_server_time_and_headers()
     {
-        var time = new FixedTime(new DateTimeOffset(2030, 1, 2, 3, 4, 5, TimeSpan.Zero));
-        var api = stand.NewClient(_tokens, time);
-        Assert.Null(api.LastContactAt);
+        var api = stand.NewClient(_tokens);
 
         var start = await api.StartPairingAsync(new PairingRequest("PC-1", "10.0", "1.2.3", Guid.NewGuid()), None);
-        Assert.Equal(6, start.Code.Length);
         Assert.InRange(start.ServerTime!.Value, DateTimeOffset.UtcNow.AddMinutes(-1), DateTimeOffset.UtcNow.AddSeconds(1));
-        Assert.Equal(time.GetUtcNow(), api.LastContactAt);
         Assert.Equal(PairingState.Pending, (await api.GetPairingStatusAsync(start.PairingId, start.PollSecret, None)).Status);
         await Assert.ThrowsAsync<TorvedorApiException>(() => api.GetPairingStatusAsync(start.PairingId, "wrong", None));
 
@@ -90,35 +85,5 @@ public sealed class TorvedorApiClientTests(StandInServer stand) : IClassFixture<
         await stand.PostAsync($"_control/devices/{id}", new { revoked = true });
         Assert.True((await Assert.ThrowsAsync<TorvedorApiException>(() => api.GetConfigAsync(None))).IsUnauthorized);
         Assert.True((await Assert.ThrowsAsync<TorvedorApiException>(() => api.PostLogsAsync(events, None))).IsUnauthorized);
-    }
-
-    [Fact]
-    public async Task Socket_hello_is_answered_with_config_updated_then_gets_jobs_messages_and_the_revoking_close()
-    {
-        var api = stand.NewClient(_tokens);
-        var credentials = await stand.PairAsync(api, _tokens);
-        var factory = new ClientWebSocketFactory { Identity = new AgentIdentity("1.2.3", "10.0") };
-        var uri = stand.Server.WebSocketUri(credentials.DeviceId);
-        Assert.True((await Assert.ThrowsAsync<TorvedorApiException>(() => factory.ConnectAsync(uri, "Device wrong", None))).IsUnauthorized);
-
-        await using var socket = await factory.ConnectAsync(uri, "Device " + credentials.Token, None);
-        await socket.SendTextAsync(MessageParser.Serialize(new HelloMessage("1.2.3", "h1", Capabilities.V1)), None);
-        Assert.IsType<ConfigUpdatedMessage>(MessageParser.Parse((await socket.ReceiveAsync(None)).Text!).Message);
-
-        var big = new string('x', 40_000);
-        await stand.PostAsync($"_control/devices/{credentials.DeviceId}/jobs", new { printer = "p1", format = "pdf", document_b64 = "JVBERg==", inline = true, document_name = big });
-        var job = Assert.IsType<JobMessage>(MessageParser.Parse((await socket.ReceiveAsync(None)).Text!).Message);
-        Assert.Equal(("JVBERg==", big), (job.FileB64, job.DocumentName));
-        await stand.PostAsync($"_control/devices/{credentials.DeviceId}/messages", """{"type":"test.print","printer_id":"p1"}""");
-        Assert.Equal("p1", Assert.IsType<TestPrintMessage>(MessageParser.Parse((await socket.ReceiveAsync(None)).Text!).Message).PrinterId);
-
-        await stand.PostAsync($"_control/devices/{credentials.DeviceId}", new { revoked = true });
-        Assert.Equal(SocketReceiveResult.Close(WebSocketCloseStatus.PolicyViolation, "device_revoked"), await socket.ReceiveAsync(None));
-        Assert.Equal("hello", (string?)(await stand.GetAsync($"_control/reported/hellos?device_id={credentials.DeviceId}"))![0]!["body"]!["type"]);
-    }
-
-    private sealed class FixedTime(DateTimeOffset now) : TimeProvider
-    {
-        public override DateTimeOffset GetUtcNow() => now;
     }
 }

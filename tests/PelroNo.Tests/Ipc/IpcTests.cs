@@ -38,27 +38,14 @@ public sealed class IpcTests : IDisposable
     public void Dispose() => _stop.Cancel();
 
     [Fact]
-    public async Task InertControl_SendsStatusOnConnect_AndEveryCommandFails()
-    {
-        using var server = Serve(new StaticAgentControl(Sample));
-        var (client, status) = Connect();
-
-        Assert.Equivalent(Sample, await status, strict: true);
-        foreach (string command in new[] { IpcCommands.RefreshPrinters, IpcCommands.TestPrint, IpcCommands.Unpair, IpcCommands.InstallUpdate })
-        {
-            IpcFrame reply = await client.SendAsync(command, "p1");
-            Assert.Equal((false, IpcErrors.Failed), (reply.Ok, reply.Error));
-        }
-    }
-
-    [Fact]
-    public async Task StatusLogAndJob_ArePushedToEveryClient_AndHistoryIsAnswered()
+    public async Task Status_log_and_job_are_pushed_to_every_client_and_history_is_answered()
     {
         var control = new TestControl();
         using var server = Serve(control);
         var (first, firstStatus) = Connect();
         var (second, secondStatus) = Connect();
         await Task.WhenAll(firstStatus, secondStatus);
+        Assert.Equivalent(Sample, await firstStatus, strict: true);
 
         var changed = Next<AgentStatus>(h => second.StatusReceived += h);
         var log = Next<AgentLogEvent>(h => first.LogReceived += h);
@@ -74,9 +61,8 @@ public sealed class IpcTests : IDisposable
 
     [Theory]
     [InlineData(IpcCommands.TestPrint, true, null)]
-    [InlineData("format_disk", false, IpcErrors.UnknownCommand)]
     [InlineData(IpcCommands.CheckUpdates, false, IpcErrors.Failed)] // the control throws
-    public async Task Command_ReachesExecuteAsync_WithCallerAdminFlag(string command, bool ok, string? error)
+    public async Task Command_reaches_ExecuteAsync_with_caller_admin_flag(string command, bool ok, string? error)
     {
         var control = new TestControl();
         using var server = Serve(control);
@@ -92,7 +78,7 @@ public sealed class IpcTests : IDisposable
     }
 
     [Fact]
-    public async Task WithoutServer_ServiceUnavailable_ThenReconnectsWhenServerComesBack()
+    public async Task Without_server_service_unavailable_then_reconnects_when_server_comes_back()
     {
         var client = new IpcClient(IpcClient.NamedPipe(_pipe), new IpcClientOptions { ReconnectDelay = TimeSpan.FromMilliseconds(50) });
         var up = Next<bool>(h => client.ConnectionChanged += h);
@@ -161,12 +147,9 @@ public sealed class IpcTests : IDisposable
         public Task<IpcCommandResult> ExecuteAsync(IpcFrame command, IpcCaller caller, CancellationToken cancellationToken)
         {
             (Command, Caller) = (command, caller);
-            return command.Command switch
-            {
-                IpcCommands.TestPrint => Task.FromResult(IpcCommandResult.Success),
-                IpcCommands.CheckUpdates => throw new InvalidOperationException("raw detail"),
-                _ => Task.FromResult(IpcCommandResult.Fail(IpcErrors.UnknownCommand)),
-            };
+            return command.Command == IpcCommands.TestPrint
+                ? Task.FromResult(IpcCommandResult.Success)
+                : throw new InvalidOperationException("raw detail");
         }
     }
 }

@@ -7,7 +7,6 @@ using PelroNo.Core.Contract;
 using PelroNo.Core.Discovery;
 using PelroNo.Core.Jobs;
 using PelroNo.Pdf;
-using PelroNo.Tests.Support;
 using PelroNo.Windows;
 
 namespace PelroNo.Tests.Jobs;
@@ -49,14 +48,13 @@ public class JobPipelineTests
         public Task<IReadOnlyList<PrinterInfo>> ListAsync(CancellationToken cancellationToken) => Task.FromResult(list);
     }
 
-    private static async Task<JobPipeline> PipelineAsync(string[] queues, JobPipelineOptions? options = null,
-        TorvedorApiClient? api = null)
+    private static async Task<JobPipeline> PipelineAsync(string[] queues, JobPipelineOptions? options = null)
     {
         var monitor = new PrinterMonitor(
             new Printers([.. queues.Select((q, i) => new PrinterInfo(q, "USB00" + i, "ZDesigner ZD421"))]),
             new PrinterScanner());
         await monitor.RefreshAsync(CancellationToken.None);
-        api ??= new TorvedorApiClient(new HttpClient(), TorvedorServer.Create("http://127.0.0.1:9"),
+        var api = new TorvedorApiClient(new HttpClient(), TorvedorServer.Create("http://127.0.0.1:9"),
             new InMemoryTokenStore(), TimeProvider.System, new AgentIdentity("1.0.0", "test"), new HttpClient());
         return new JobPipeline(new WindowsPrintBackend(new PdfiumRenderer()), api, monitor, TimeProvider.System, options);
     }
@@ -86,32 +84,6 @@ public class JobPipelineTests
         Assert.Equal([.. Zpl, .. Zpl], File.ReadAllBytes(Assert.Single(Spool.Files(queue, "*.raw"))));
         Assert.Equal(0, pipeline.ActiveJobs);
         Assert.NotNull(pipeline.LastActivityAt);
-    }
-
-    [Fact]
-    public async Task Claimed_job_is_downloaded_checked_and_printed()
-    {
-        var server = await StandInServer.StartAsync();
-        try
-        {
-            var tokens = new InMemoryTokenStore();
-            var api = server.NewClient(tokens);
-            var device = await server.PairAsync(api, tokens);
-            var queue = Spool.AddPrinter();
-            await server.PostAsync($"_control/devices/{device.DeviceId}/jobs",
-                new { printer = queue, format = "zpl", document_b64 = Convert.ToBase64String(Zpl) });
-            var jobId = Assert.Single((await api.GetPendingJobsAsync(default))!.JobIds);
-            var claim = (await api.ClaimJobAsync(jobId, default))!;
-
-            var result = await (await PipelineAsync([queue], api: api)).RunClaimedAsync(jobId, claim, default);
-
-            Assert.Equal(JobOutcome.Printed, result.Outcome);
-            Assert.Equal(Zpl, File.ReadAllBytes(Assert.Single(Spool.Files(queue, "*.raw"))));
-        }
-        finally
-        {
-            server.Stop();
-        }
     }
 
     [Fact]

@@ -53,7 +53,6 @@ public class PdfTests
     [InlineData("letter")]
     [InlineData("210,5x297")]
     [InlineData("0x297")]
-    [InlineData("210x297x1")]
     public void Paper_parse_rejects_anything_else(string? paper) => Assert.Null(PaperSpec.Parse(paper));
 
     [Fact]

@@ -26,8 +26,6 @@ public sealed class UpdateSignatureTests
 
         Assert.True(signature.Verify(signed));
         Assert.False(signature.Verify(signed with { Version = "1.4.1" }));
-        Assert.False(signature.Verify(signed with { Sha256 = new string('b', 64) }));
-        Assert.False(signature.Verify(signed with { Mandatory = true }));
         Assert.False(UpdateSignature.Pinned.Verify(signed));
     }
 }

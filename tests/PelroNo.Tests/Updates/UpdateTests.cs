@@ -8,6 +8,7 @@ using PelroNo.Core.Contract;
 using PelroNo.Core.Logs;
 using PelroNo.Core.Updates;
 using PelroNo.Tests.Support;
+using PelroNo.Windows;
 
 namespace PelroNo.Tests.Updates;
 
@@ -71,16 +72,21 @@ public sealed class UpdateTests(StandInServer stand) : IClassFixture<StandInServ
     }
 
     [Fact]
-    public async Task Installer_in_auto_mode_and_idle_downloads_verifies_and_launches()
+    public async Task Installer_in_auto_mode_and_idle_downloads_verifies_and_starts_the_silent_install()
     {
-        var installer = Installer(UpdateMode.Auto);
+        // As the service joins it: SilentSetup starts msiexec, here the stand-in on PATH, which records the install.
+        string record = Path.Combine(_dir, "msiexec.log");
+        Environment.SetEnvironmentVariable("PELRONO_MSIEXEC_LOG", record);
+        Environment.SetEnvironmentVariable("PATH", Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/msiexec"))
+            + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+        var installer = Installer(UpdateMode.Auto, SilentSetup.Start);
         _activity.LastActivityAt = DateTimeOffset.UtcNow.AddHours(-1);
 
         // RunAsync returns once a pass has started the install.
         await installer.RunAsync(() => Available(Sha(Package)), new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
 
-        Assert.Equal(Package, File.ReadAllBytes(Assert.Single(_launched)));
-        Assert.Equal(_dir, Path.GetDirectoryName(_launched[0]));
+        for (var stop = DateTime.UtcNow.AddSeconds(10); !File.Exists(record) && DateTime.UtcNow < stop; await Task.Delay(50)) { }
+        Assert.Equal($"install {Path.Combine(_dir, "PelroNo-update.msi")} sha256={Sha(Package)} /qn /norestart", File.ReadAllText(record).Trim());
         Assert.Empty(_log.Codes);
     }
 
@@ -134,8 +140,8 @@ public sealed class UpdateTests(StandInServer stand) : IClassFixture<StandInServ
         Assert.False(File.Exists(result));
     }
 
-    private UpdateInstaller Installer(UpdateMode? mode) =>
-        new(_http, _dir, () => mode, _launched.Add, _log, _signature, _activity, TimeProvider.System);
+    private UpdateInstaller Installer(UpdateMode? mode, Action<string>? launch = null) =>
+        new(_http, _dir, () => mode, launch ?? _launched.Add, _log, _signature, _activity, TimeProvider.System);
 
     private static string Sha(byte[] bytes) => Convert.ToHexStringLower(SHA256.HashData(bytes));
 
