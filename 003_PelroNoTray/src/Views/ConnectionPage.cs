@@ -39,11 +39,12 @@ public partial class ConnectionPage : System.Windows.Controls.Page
 
         // When the link does not carry the code, the code goes on the clipboard for the
         // user to paste once Torvedor Web is open.
+        var copied = false;
         if (!model.PairingUrlFillsCode)
         {
             // Copied before the browser starts, so the code is already on the clipboard when the
             // page opens.
-            CopyCode(false);
+            copied = CopyCode(false);
         }
 
         try
@@ -52,9 +53,10 @@ public partial class ConnectionPage : System.Windows.Controls.Page
             // run as an executable and fail.
             Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
 
+            // When the copy failed, the user types the code from this screen instead.
             MainWindow.Notify(model.PairingUrlFillsCode
                 ? T.Get("conn.torvedor_opened")
-                : T.Format("conn.torvedor_opened_copied", model.CodeDisplay), false);
+                : copied ? T.Format("conn.torvedor_opened_copied", model.CodeDisplay) : T.Get("conn.no_link"), false);
         }
         catch (Win32Exception)
         {
@@ -65,7 +67,7 @@ public partial class ConnectionPage : System.Windows.Controls.Page
 
     private void OnCopyCode(object sender, RoutedEventArgs e) => CopyCode(notify: true);
 
-    private static void CopyCode(bool notify)
+    private static bool CopyCode(bool notify)
     {
         try
         {
@@ -77,10 +79,19 @@ public partial class ConnectionPage : System.Windows.Controls.Page
             {
                 MainWindow.Notify(T.Format("conn.code_copied", App.Model.CodeDisplay), false);
             }
+
+            return true;
         }
         catch (System.Runtime.InteropServices.COMException)
         {
-            // Another process holds the clipboard; there is nothing useful to do.
+            // Another process holds the clipboard: a copy click says it failed; the caller that
+            // opens Torvedor says so in its own toast.
+            if (notify)
+            {
+                MainWindow.Notify(T.Get("err.failed"), true);
+            }
+
+            return false;
         }
     }
 
