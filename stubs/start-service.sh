@@ -17,4 +17,4 @@ dotnet stubs/TorvedorServer/bin/Debug/net10.0/TorvedorServer.dll --urls http://1
 server=$!
 trap 'kill $server' EXIT
 echo "Agent data and spool: $PELRONO_ROOT; stand-in server: http://127.0.0.1:5080"
-PelroNo__Server=http://127.0.0.1:5080 dotnet 001_Service/bin/Debug/net10.0/PelroNo.Service.dll
+PelroNo__Server=http://127.0.0.1:5080 dotnet PelroNo.Service/bin/Debug/net10.0/PelroNo.Service.dll

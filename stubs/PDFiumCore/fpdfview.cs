@@ -1,5 +1,5 @@
 // Stands in for the PDFiumCore binding package, which is not served here: the fpdfview calls
-// 002_PelroNoPdf makes, bound to the native PDFium of the served bblanchon.PDFium packages.
+// PelroNo.Pdf makes, bound to the native PDFium of the served bblanchon.PDFium packages.
 // Used on every OS.
 using System.Runtime.InteropServices;
 

@@ -130,7 +130,7 @@ public sealed class ServiceTests
                 Directory.CreateDirectory(Path.Combine(Spool, name));
             var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
             {
-                ArgumentList = { StandInServer.BuiltDll("001_Service", "PelroNo.Service.dll") },
+                ArgumentList = { StandInServer.BuiltDll("PelroNo.Service", "PelroNo.Service.dll") },
                 Environment =
                 {
                     ["PelroNo__Server"] = server,
