@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace PelroNo.Core.Contract;
 
 /// <summary>
-/// The agent asks the backend to refresh its printers.
+/// The server asks the agent to rescan and report its printers.
 /// </summary>
 public sealed record PrintersRefreshMessage : DeviceMessage
 {

@@ -1,6 +1,6 @@
 namespace PelroNo.Core.Contract;
 
-/// <summary><c>POST /agent/pairing/start</c> (spec §3.3/§10.4).</summary>
+/// <summary><c>POST</c> <see cref="ApiPaths.Pairing"/>.</summary>
 /// <param name="MachineName">The machine's (COMPUTERNAME) network name.</param>
 /// <param name="WindowsVersion">The Windows version string.</param>
 /// <param name="AgentVersion">The agent's version.</param>
@@ -11,7 +11,7 @@ public sealed record PairingRequest(
     string AgentVersion,
     Guid InstallId);
 
-/// <summary>Response to <c>pairing/start</c>. <see cref="ExpiresAt"/> is when the pairing code expires
+/// <summary>Response to <see cref="ApiPaths.Pairing"/>. <see cref="ExpiresAt"/> is when the pairing code expires
 /// on the server's clock. <see cref="ServerTime"/> lets clients compute the expiry on the local clock,
 /// <c>LocalExpiry(localNow) = localNow + (ExpiresAt - ServerTime)</c>, which cancels clock skew.
 /// <see cref="ServerTime"/> is not on the wire body and is never serialized; the client sets it.</summary>
@@ -51,8 +51,9 @@ public sealed record PairingResponse(
     public DateTimeOffset? ServerTime { get; init; }
 }
 
-/// <summary><c>GET /agent/pairing/{id}/status?poll={secret}</c>. The device id and token are present
-/// once pairing completes.</summary>
+/// <summary><c>GET</c> <see cref="ApiPaths.PairingStatus"/>, the poll secret in
+/// <see cref="ApiPaths.PollSecretHeader"/>. The device id and token are present once pairing
+/// completes.</summary>
 /// <param name="Status">The state of the pairing attempt.</param>
 /// <param name="DeviceToken">Token the device authenticates with, when pairing is complete.</param>
 /// <param name="DeviceId">Server-assigned. Arrives as a JSON string or a number; the converter
@@ -65,7 +66,7 @@ public sealed record PairingStatusResponse(
     string? DeviceToken = null,
     string? CompanyName = null);
 
-/// <summary>Response to <c>POST /agent/jobs/claim</c>: the target printer, the document format and
+/// <summary>Response to <see cref="ApiPaths.Claim"/>: the target printer, the document format and
 /// copy count, and where to download the document together with its SHA-256.</summary>
 public sealed record ClaimResponse
 {

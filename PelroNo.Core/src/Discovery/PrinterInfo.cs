@@ -3,14 +3,14 @@ namespace PelroNo.Core.Discovery;
 /// <summary>
 /// A printer as reported by Windows print spooler APIs.
 /// </summary>
-/// <param name="Name">Printer name (EnumPrinters PRINTER_INFO_2 Pprinter).</param>
+/// <param name="Name">Printer name (EnumPrinters PRINTER_INFO_2 pPrinterName).</param>
 /// <param name="PortName">Port the printer is attached to (pPortName).</param>
 /// <param name="DriverName">Driver model name (pDriverName).</param>
 /// <param name="Attributes">Raw PRINTER_ATTRIBUTE_* bitmask (Attributes).</param>
 /// <param name="IsDefault">Whether this is the Windows default printer.</param>
 /// <param name="WorkOffline">Whether the printer is paused/offline (WorkOffline).</param>
 /// <param name="PrinterStatus">
-/// Raw Status value (pStatus, PRINTER_STATUS_*), or null when unavailable. NOT a reliable
+/// Raw Status value (PRINTER_INFO_2 Status, PRINTER_STATUS_*), or null when unavailable. NOT a reliable
 /// online indicator by itself; use <see cref="DetectedErrorState"/> for "what's wrong".
 /// </param>
 /// <param name="DetectedErrorState">

@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace PelroNo.Core.Discovery;
 
 /// <summary>Runs <see cref="PrinterFilter"/> over a discovered list: the pure computational heart of
-/// printer discovery (spec §3.4/§7.1-7.3). No service access and no network.</summary>
+/// printer discovery. No service access and no network.</summary>
 public sealed partial class PrinterScanner
 {
     /// <summary>Strips the trailing "(Copy 1)" / "(Kopia 2)" that Windows appends to copied printers,
@@ -27,12 +27,12 @@ public sealed partial class PrinterScanner
     /// ManuallyAddedIds</see> match overrides the filter entirely and lands in
     /// <see cref="PrinterScan.Registered"/> with <see cref="RegisteredPrinter.ManuallyAdded"/> set.
     /// Otherwise <see cref="PrinterFilter.Evaluate"/> classifies it; a reason skips it into
-    /// <see cref="PrinterScan.Skipped"/>, and no reason registers it (spec §7.2). Surviving printers are
+    /// <see cref="PrinterScan.Skipped"/>, and no reason registers it. Surviving printers are
     /// grouped by <see cref="PrinterInfo.PortName"/> (blank entries are never grouped together);
     /// within a group the preferred pick wins (its id in
     /// <paramref name="options"/>.<see cref="ScanOptions.PreferredIds"/>), then the system default,
     /// then any non-duplicate name over a "(Copy N)"/"(Kopia N)" name, then lexicographically by printer
-    /// name (ordinal ignore-case) and finally by id (spec §7.3). The other group members land in
+    /// name (ordinal ignore-case) and finally by id. The other group members land in
     /// <see cref="PrinterScan.Skipped"/> with
     /// <see cref="SkipReason.Duplicate"/> and <see cref="SkippedPrinter.DuplicateOf"/> naming the winner's
     /// name. The returned lists are every registered printer and every skipped one
@@ -117,7 +117,7 @@ public sealed partial class PrinterScanner
     /// <summary>Stable lowercase SHA-256 (hex) of the scan result: <paramref name="registered"/> ids with
     /// their suggested language, default flag, session-only flag and manual flag; and
     /// <paramref name="skipped"/> ids with reason and duplicate winner — one line per entry, lines
-    /// sorted ordinally (spec §7.1).</summary>
+    /// sorted ordinally.</summary>
     public static string ComputeListHash(
         IEnumerable<RegisteredPrinter> registered,
         IEnumerable<SkippedPrinter> skipped)

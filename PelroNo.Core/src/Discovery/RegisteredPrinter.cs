@@ -7,7 +7,7 @@ namespace PelroNo.Core.Discovery;
 /// <see cref="PrinterState"/>; a registered printer here is not necessarily one this machine
 /// can register now (e.g. the broker found it already registered elsewhere).
 /// </summary>
-/// <param name="Id">Shared identity, see <see cref="PrinterFingerprinter"/>. Stable across USB/IP repointing.</param>
+/// <param name="Id">Shared identity, see <see cref="PrinterIdentity"/>. Stable across USB/IP repointing.</param>
 /// <param name="SuggestedLanguage">Wire-protocol hint (WSD/IPP default language) only — not a backend type.</param>
 /// <param name="ManuallyAdded">The user added this printer explicitly (Add another / Selection Setup).</param>
 /// <param name="State">Registration state resolved server-side from the reported list.</param>

@@ -4,8 +4,7 @@ using PelroNo.Core.Status;
 namespace PelroNo.Core.Ipc;
 
 /// <summary>
-/// The service's inward surface — everything the IPC protocol is allowed to ask for
-/// (<c>session-isolation.md</c>).
+/// The service's inward surface — everything the IPC protocol is allowed to ask for.
 /// </summary>
 public interface IAgentControl
 {

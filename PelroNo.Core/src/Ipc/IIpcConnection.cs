@@ -7,8 +7,8 @@ public interface IIpcConnection : IAsyncDisposable
     Stream Stream { get; }
 
     /// <summary>
-    /// Whether the client's token carries the local Administrators group
-    /// (<c>session-isolation.md</c> — the Command gate). Token-based, never by name.
+    /// Whether the client's token carries the local Administrators group (the command gate).
+    /// Token-based, never by name.
     /// </summary>
     bool IsCallerAdministrator();
 }

@@ -1,7 +1,7 @@
 namespace PelroNo.Core.Ipc;
 
 /// <summary>
-/// The daemon's end of the IPC transport (<c>session-isolation.md</c>) — one accepted
+/// The daemon's end of the IPC transport — one accepted
 /// client at a time.
 /// </summary>
 public interface IIpcListener

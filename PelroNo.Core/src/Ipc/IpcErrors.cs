@@ -1,7 +1,7 @@
 namespace PelroNo.Core.Ipc;
 
 /// <summary>
-/// Reserved command error codes (<c>session-isolation.md</c> §4). Raw server detail
+/// Reserved command error codes. Raw server detail
 /// (a server error string, a connection error) is never the reply.
 /// </summary>
 public static class IpcErrors

@@ -1,7 +1,7 @@
 namespace PelroNo.Core.Ipc;
 
 /// <summary>
-/// The kinds of frame of the UI↔service IPC protocol (<c>session-isolation.md</c>) — the value
+/// The kinds of frame of the UI↔service IPC protocol — the value
 /// of a frame's type field.
 /// </summary>
 public static class IpcFrameTypes

@@ -2,8 +2,8 @@ namespace PelroNo.Core.Logs;
 
 /// <summary>
 /// The device event log codes — the same closed set the server accepts at
-/// <c>POST /api/devices/me/logs/</c>. The sentences in the UI come from these codes' catalog in
-/// <c>docs/ui-text.md</c>.
+/// <c>POST /api/devices/me/logs/</c>. The sentences in the UI come from these codes' catalog,
+/// <see cref="LogCatalogue"/>.
 /// </summary>
 public static class LogCodes
 {

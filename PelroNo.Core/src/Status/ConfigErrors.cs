@@ -1,7 +1,7 @@
 namespace PelroNo.Core.Status;
 
 /// <summary>
-/// The values of <see cref="ConnectionStatus.ConfigError"/> (<c>UiKeys.StatusServerMissing</c>
+/// The values of <see cref="AgentStatus.ConfigError"/> (<c>UiKeys.StatusServerMissing</c>
 /// / <c>UiKeys.StatusServerInvalid</c>): a failure the user cannot fix from the device.
 /// </summary>
 public static class ConfigErrors

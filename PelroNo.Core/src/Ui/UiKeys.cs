@@ -2,7 +2,7 @@ namespace PelroNo.Core.Ui;
 
 /// <summary>
 /// The UI text catalogue keys. The complete UI text catalog (every sentence) is in
-/// <c>docs/ui-text.md</c>; the tray menu and static labels lean on the same set.
+/// <see cref="UiText"/>; the tray menu and static labels lean on the same set.
 /// </summary>
 public static class UiKeys
 {
@@ -108,7 +108,7 @@ public static class UiKeys
     public const string PrnPaperUnset = "prn.paper.unset";
 
     /// <summary>log.errors_only — "<b>Only error records</b>": a checkbox under the record
-    /// list (docs/ui-text.md §14).</summary>
+    /// list.</summary>
     public const string LogErrorsOnly = "log.errors_only";
 
     public const string LogToday = "log.today";
@@ -118,7 +118,7 @@ public static class UiKeys
     public const string LogWhatToDo = "log.what_to_do";
     public const string LogDetails = "log.details";
 
-    /// <summary>jobs.note — the jobs tab's note under its heading (<c>docs/printer-visibility.md</c> §2).</summary>
+    /// <summary>jobs.note — the jobs tab's note under its heading.</summary>
     public const string JobsNote = "jobs.note";
 
     public const string JobsEmpty = "jobs.empty";
