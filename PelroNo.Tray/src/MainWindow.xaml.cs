@@ -81,7 +81,7 @@ public partial class MainWindow : FluentWindow
         // Cancelling the close keeps the window object alive, so ShowWindow can show it again.
         e.Cancel = true;
         Hide();
-        ((App)Application.Current).TrayIconClosedTip();
+        App.Current.TrayIconClosedTip();
         base.OnClosing(e);
     }
 

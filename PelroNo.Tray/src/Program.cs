@@ -75,7 +75,7 @@ public partial class App : Application
         if (!client.IsConnected)
             return 3;
 
-        var reply = await client.SendAsync("unpair", (string?)null, stop.Token).ConfigureAwait(false);
+        var reply = await client.SendAsync("unpair", null, stop.Token).ConfigureAwait(false);
         // Stops the background client loop once the reply is in, so the helper can exit.
         await stop.CancelAsync().ConfigureAwait(false);
         // 0 ok · 2 admin_required · 3 service_unavailable · 1 anything else.

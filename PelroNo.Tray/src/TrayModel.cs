@@ -159,8 +159,8 @@ public sealed class TrayModel : Bindable
     {
         get
         {
-            var players = _status?.Workstations;
-            return players is not { Count: > 0 } ? T.Get("conn.workstations.none") : string.Join(", ", players);
+            var workstations = _status?.Workstations;
+            return workstations is not { Count: > 0 } ? T.Get("conn.workstations.none") : string.Join(", ", workstations);
         }
     }
 
@@ -169,8 +169,8 @@ public sealed class TrayModel : Bindable
     {
         get
         {
-            var players = _status?.Workstations;
-            return players is not { Count: > 0 } ? T.Get("conn.workstations.none.hint") : string.Empty;
+            var workstations = _status?.Workstations;
+            return workstations is not { Count: > 0 } ? T.Get("conn.workstations.none.hint") : string.Empty;
         }
     }
 

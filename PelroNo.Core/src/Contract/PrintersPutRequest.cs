@@ -39,8 +39,6 @@ public sealed record PrintersPutRequest(
     {
         ArgumentNullException.ThrowIfNull(scan);
 
-        var hash = scan.ListHash;
-
         IReadOnlyList<PrinterDto> printers = [.. scan.Registered.Take(MaxPrinters).Select(p => new PrinterDto(
             Cut(p.Id, MaxIdLength),
             Cut(p.Info.Name, MaxTextLength),
@@ -60,7 +58,7 @@ public sealed record PrintersPutRequest(
             s.Reason,
             s.DuplicateOf is null ? null : Cut(s.DuplicateOf, MaxIdLength)))];
 
-        return new PrintersPutRequest(hash, printers, skipped);
+        return new PrintersPutRequest(scan.ListHash, printers, skipped);
     }
 
     /// <summary>

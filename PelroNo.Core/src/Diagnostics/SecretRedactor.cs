@@ -19,9 +19,7 @@ public static partial class SecretRedactor
         var result = LabelledSecret.Replace(text, static match =>
             match.Groups["key"].Value + match.Groups["sep"].Value + Masked);
 
-        result = XPollSecret.Replace(result, static match => match.Groups["key"].Value + match.Groups["sep"].Value + Masked);
-
-        return result;
+        return XPollSecret.Replace(result, static match => match.Groups["key"].Value + match.Groups["sep"].Value + Masked);
     }
 
     /// <summary>Builds the deterministic hashed token form used by diagnostics endpoints.</summary>

@@ -141,12 +141,11 @@ public sealed class UpdateSignature
         // Only a raw 32-byte seed is accepted; a 64-byte expanded key or PEM text throws here.
         if (raw is null || raw.Length != KeySize) throw new ArgumentException("The private key must be 32 bytes in base64.", nameof(privateKey));
 
-        byte[] privateSeed = raw;
         try
         {
             byte[] msg = CanonicalBytes(version, downloadUrl, sha256, mandatory);
             var signer = new Ed25519Signer();
-            signer.Init(true, new Ed25519PrivateKeyParameters(privateSeed, 0));
+            signer.Init(true, new Ed25519PrivateKeyParameters(raw, 0));
             signer.BlockUpdate(msg, 0, msg.Length);
             return Convert.ToBase64String(signer.GenerateSignature());
         }
@@ -154,7 +153,7 @@ public sealed class UpdateSignature
         {
             // The decoded seed is wiped even when signing throws; the caller's base64 string still
             // holds the key.
-            CryptographicOperations.ZeroMemory(privateSeed);
+            CryptographicOperations.ZeroMemory(raw);
         }
     }
 
@@ -164,16 +163,15 @@ public sealed class UpdateSignature
         byte[]? raw = FromBase64(privateKey);
         if (raw is null || raw.Length != KeySize) throw new ArgumentException("The private key must be 32 bytes in base64.", nameof(privateKey));
 
-        byte[] privateSeed = raw;
         try
         {
             // The public key is derived from the seed, so the result always matches what Sign
             // produces for that seed.
-            return Convert.ToBase64String(new Ed25519PrivateKeyParameters(privateSeed, 0).GeneratePublicKey().GetEncoded());
+            return Convert.ToBase64String(new Ed25519PrivateKeyParameters(raw, 0).GeneratePublicKey().GetEncoded());
         }
         finally
         {
-            CryptographicOperations.ZeroMemory(privateSeed);
+            CryptographicOperations.ZeroMemory(raw);
         }
     }
 
