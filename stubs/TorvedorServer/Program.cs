@@ -183,7 +183,7 @@ app.MapGet("/api/devices/jobs/pending/", (HttpContext context) =>
 
     lock (gate)
     {
-        return device.JobsPath
+        return device.JobsPathOn
             ? Results.Json(new JsonObject
             {
                 ["job_ids"] = new JsonArray([.. jobs.Values.Where(j => j.DeviceId == device.Id && !j.Claimed && !j.Done)
@@ -202,7 +202,7 @@ app.MapPost("/api/devices/jobs/{id}/claim/", (long id, HttpContext context) =>
 
     lock (gate)
     {
-        if (!device.JobsPath || !jobs.TryGetValue(id, out var job) || job.DeviceId != device.Id)
+        if (!device.JobsPathOn || !jobs.TryGetValue(id, out var job) || job.DeviceId != device.Id)
         {
             return Error(404, "not_found");
         }
@@ -426,7 +426,7 @@ app.MapGet("/_control/devices", () =>
         return Results.Json(new JsonArray([.. devices.Values.Select(d => (JsonNode)new JsonObject
         {
             ["device_id"] = d.Id, ["machine_name"] = d.MachineName, ["connected"] = d.Socket is not null,
-            ["revoked"] = d.Revoked, ["unpaired"] = d.Unpaired, ["websocket"] = d.WebSocketOn, ["jobs"] = d.JobsPath,
+            ["revoked"] = d.Revoked, ["unpaired"] = d.Unpaired, ["websocket"] = d.WebSocketOn, ["jobs"] = d.JobsPathOn,
             ["log_quota_exceeded"] = d.LogQuotaExceeded, ["agent_version"] = d.AgentVersion, ["windows_version"] = d.WindowsVersion,
         })]));
     }
@@ -446,7 +446,7 @@ app.MapPost("/_control/devices/{id}", async (string id, HttpRequest request) =>
 
         device.Revoked = body["revoked"]?.GetValue<bool>() ?? device.Revoked;
         device.WebSocketOn = body["websocket"]?.GetValue<bool>() ?? device.WebSocketOn;
-        device.JobsPath = body["jobs"]?.GetValue<bool>() ?? device.JobsPath;
+        device.JobsPathOn = body["jobs"]?.GetValue<bool>() ?? device.JobsPathOn;
         device.LogQuotaExceeded = body["log_quota_exceeded"]?.GetValue<bool>() ?? device.LogQuotaExceeded;
         device.Config = body["config"]?.DeepClone().AsObject() ?? device.Config;
         close = device.Revoked || !device.WebSocketOn ? device.Socket : null;
@@ -537,7 +537,7 @@ internal sealed record Device(string Id, string Token, string MachineName)
     public bool Revoked { get; set; }
     public bool Unpaired { get; set; }
     public bool WebSocketOn { get; set; } = true;
-    public bool JobsPath { get; set; } = true;
+    public bool JobsPathOn { get; set; } = true;
     public bool LogQuotaExceeded { get; set; }
     public JsonObject? Config { get; set; }
     public Connection? Socket { get; set; }
