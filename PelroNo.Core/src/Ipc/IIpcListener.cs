@@ -1,8 +1,7 @@
 namespace PelroNo.Core.Ipc;
 
 /// <summary>
-/// The daemon's end of the IPC transport — one accepted
-/// client at a time.
+/// The daemon's end of the IPC transport — one accepted client at a time.
 /// </summary>
 public interface IIpcListener
 {

@@ -1,8 +1,9 @@
 namespace PelroNo.Core.Ipc;
 
 /// <summary>
-/// The command names a UI may send — the UI↔service protocol's command axis. These are the IPC protocol itself, so the spelling lives
-/// in exactly one place: the transport and its tests can never disagree about a name.
+/// The command names a UI may send — the UI↔service protocol's command axis. These are the IPC
+/// protocol itself, so the spelling lives in exactly one place: the transport and its tests can
+/// never disagree about a name.
 /// <list type="bullet">
 ///   <item><description><see cref="RefreshPrinters"/>, <see cref="TestPrint"/> — printer actions</description></item>
 ///   <item><description><see cref="Unpair"/>, <see cref="NewCode"/> — connection actions</description></item>

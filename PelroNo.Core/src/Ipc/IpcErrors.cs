@@ -1,8 +1,8 @@
 namespace PelroNo.Core.Ipc;
 
 /// <summary>
-/// Reserved command error codes. Raw server detail
-/// (a server error string, a connection error) is never the reply.
+/// Reserved command error codes. Raw server detail (a server error string, a connection error)
+/// is never the reply.
 /// </summary>
 public static class IpcErrors
 {
